@@ -154,6 +154,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 DetermineFrontChans(FLowBase);
                 DetermineBinToLocMapTarget();
                 DetermineBinToLocMap();
+                for (i = 0; i < nChans; i++) mChanStartLoc[i] = BinToLocMap(BinStart(i));
                 moFFB.ExtendLow(FLowBase);
                 if (sTuningInfo.bExtendHigh)
                 {

@@ -241,13 +241,13 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
             public void SetSlope(int index, short value)
             {
                 VerifySlopeIndex(index);
-                SetFieldValue((short)(CssTuningInfoField.Slope1 + index), value);
+                SetFieldValue((short)(CssTuningInfoField.Slopes + index), value);
             }
 
             public short GetSlope(int index)
             {
                 VerifySlopeIndex(index);
-                return GetFieldValue((short)(CssTuningInfoField.Slope1 + index));
+                return GetFieldValue((short)(CssTuningInfoField.Slopes + index));
             }
         }
         protected sealed class CssFecsIndicesStructure : GenericStructureDriver.GenericStructure

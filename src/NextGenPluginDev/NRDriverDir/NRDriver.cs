@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelneTia.Components.AuditoryHardware.DspDriverBase;
-using MelneTia.Components.AuditoryHardware.GenericStructureDriver;
+using static MelneTia.Components.AuditoryHardware.DspDriverBase;
+using static MelneTia.Components.AuditoryHardware.GenericStructureDriver;
 using MelneTia.Components.AuditoryHardware;
 using System.Diagnostics;
-using PanteraConnection = MelneTia.Components.AuditoryHardware.GenericStructureDriver.PanteraConnection;
-using NrsDspResources = MelneTia.Components.AuditoryHardware.Nrs.Properties.Resources;
 
 namespace MelneTia.Components.AuditoryHardware.Nrs
 {

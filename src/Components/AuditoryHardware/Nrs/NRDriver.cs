@@ -6,9 +6,8 @@ using Microsoft.Win32.SafeHandles;
 using MelneTia.Cochlear;
 using MelneTia.Components;
 using MelneTia.Components.AuditoryHardware;
-using MelneTia.Components.AuditoryHardware.GenericStructureDriver;
+using static MelneTia.Components.AuditoryHardware.GenericStructureDriver;
 using MelneTia.Components.AuditoryHardware.Palio;
-using MelneTia.Cochlear.Instrumentation.Support;
 
 using NRParam = MelneTia.Components.AuditoryHardware.Nrs.NRDriver.ALLPARAMS.NRParamData;
 

@@ -260,7 +260,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
 		public override FilterInfo[] GetFilterList()
 		{
-			return base.GetFilters(this.DriverParameters as NRStrategyParams);
+			return GetFilters(this.DriverParameters as NRStrategyParams);
 		}
 
 		protected override void ForceRelock()

@@ -76,6 +76,18 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 			UpdateUpperFrequencies();
 		}
 
+        public override void SetFromLowPassCutoff(short lowPassCutoffHz)
+        {
+            base.SetFromLowPassCutoff(lowPassCutoffHz);
+            int easIndex = Array.IndexOf(EasCutoffFrequencies, (int)lowPassCutoffHz);
+            if (easIndex >= 0)
+            {
+                EasCutoffFrequencyIndex = easIndex;
+                EasCutoffFrequency = lowPassCutoffHz;
+                UpdateUpperFrequencies();
+            }
+        }
+
 	    public void UpdateUpperFrequencies()
 	    {
 	        EasUpperFrequencies = new Tuple<int, int, int>[13][];

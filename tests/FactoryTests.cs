@@ -1,0 +1,23 @@
+using MelneTia.Components.AuditoryHardware;
+using MelneTia.Components.AuditoryHardware.Nrs;
+using Xunit;
+
+namespace AuditoryHardware.NRDriver.Tests
+{
+    public class FactoryTests
+    {
+        [Fact]
+        public void FactoryCreatesTheNrsDriverWithItsSideAndNothingElse()
+        {
+            var factory = new NRDriverFactory { AssignedHiSide = PalioHiSide.Left };
+
+            var driver = factory.CreateDspDriver(" nrs ", null);
+
+            Assert.IsType<MelneTia.Components.AuditoryHardware.Nrs.NRDriver>(driver);
+            Assert.Equal(PalioHiSide.Left, driver.AssignedHiSide);
+            Assert.Equal("nrs", driver.DriverInfo.DspId);
+            Assert.Null(factory.CreateDspDriver("NR", null));
+            Assert.Null(factory.CreateDspDriver("CIS", null));
+        }
+    }
+}
