@@ -1,0 +1,178 @@
+using System;
+using System.IO;
+using System.Linq;
+using MelneTia.Components.AuditoryHardware;
+using MelneTia.Components.AuditoryHardware.Nrs;
+using MelneTia.Components.AuditoryHardware.Palio;
+using Xunit;
+using static MelneTia.Components.AuditoryHardware.Nrs.NRStrategyParams.ExtendedChannel;
+
+namespace AuditoryHardware.NRDriver.Tests
+{
+    public class WriteReadTests
+    {
+        [Theory]
+        [InlineData(ProcessorType.Harmony)]
+        [InlineData(ProcessorType.Neptune)]
+        [InlineData(ProcessorType.Naida)]
+        public void AProgramWrittenIsReadBackFromTheProcessor(ProcessorType processorType)
+        {
+            var processor = new SimulatedProcessor(processorType);
+            var driver = Connected.Driver(processor);
+            var program = Connected.Defaults(driver);
+            for (var i = 0; i < 16; i++)
+            {
+                program.Channel(i).M = (short)(150 + i);
+                program.Channel(i).T = (short)(10 + i);
+            }
+            program.Channel(6).Enabled = false;
+            program.Channel(16).Enabled = true;
+            program.Channel(16).M = 300;
+            program.nrfp.bNREnabled = true;
+            program.nrfp.NRMinGainDB = -2048;
+            program.nrfep.bEnhance = true;
+            program.nrfp.LowPowerEnabled = true;
+            var gains = program.Common.PalioGainParameters.HiProgramGains[3];
+            gains.FrequencyBandGains[2].GcEkQuiet = (GcEkGainDb)7;
+            gains.FrequencyBandGains[2].Mpo = new MpoLevelDb(40);
+            gains.InputGain1 = (InputGain)2;
+
+            driver.SetParams(program);
+            var back = (NRStrategyParams)Connected.Driver(processor).ReadProgram();
+
+            Assert.Equal(Enumerable.Range(0, 16).Select(i => 150 + i), Enumerable.Range(0, 16).Select(i => (int)back.Channel(i).M));
+            Assert.Equal(Enumerable.Range(0, 16).Select(i => 10 + i), Enumerable.Range(0, 16).Select(i => (int)back.Channel(i).T));
+            Assert.False(back.Channel(6).Enabled);
+            Assert.True(back.IsPhantomChannelEnabled());
+            Assert.Equal(300, back.Channel(16).M);
+            Assert.True(back.nrfp.bNREnabled);
+            Assert.Equal(-2048, back.nrfp.NRMinGainDB);
+            Assert.True(back.nrfep.bEnhance);
+            Assert.True(back.nrfp.LowPowerEnabled);
+            if (processorType.IsPanteraLike())
+            {
+                var gainsBack = back.Common.PalioGainParameters.HiProgramGains[3];
+                Assert.Equal((GcEkGainDb)7, gainsBack.FrequencyBandGains[2].GcEkQuiet);
+                Assert.Equal(40 + 2, gainsBack.FrequencyBandGains[2].Mpo.Value); // written with Naida's MPO compensation
+                Assert.Equal((InputGain)2, gainsBack.InputGain1);
+            }
+        }
+
+        [Fact]
+        public void ASecondWriteSendsOnlyTheChangedField()
+        {
+            var processor = new SimulatedProcessor(ProcessorType.Harmony);
+            var driver = Connected.Driver(processor);
+            var program = Connected.Defaults(driver);
+            driver.SetParams(program);
+            processor.WriteLog.Clear();
+
+            program.Channel(3).M = 400;
+            driver.SetParams(program);
+
+            var write = Assert.Single(processor.WriteLog);
+            Assert.Equal(Tuple.Create((int)MelneTia.Components.AuditoryHardware.GenericStructureDriver.GenericStructureType.ChannelLevels, 3, 1, 1), write);
+        }
+
+        [Fact]
+        public void AWriteThatNeedsStoppedStimulationPausesAndRestoresIt()
+        {
+            var processor = new SimulatedProcessor(ProcessorType.Harmony);
+            var driver = Connected.Driver(processor);
+            var program = Connected.Defaults(driver);
+            driver.SetParams(program);
+            processor.IsStimulating = true;
+
+            program.Channel(9).Enabled = false;
+            driver.SetParams(program);
+
+            Assert.True(processor.IsStimulating);
+            Assert.False(Connected.Driver(processor).ReadProgram().Channel(9).Enabled);
+        }
+
+        [Fact]
+        public void DacDischargeCannotChangeWhileStimulating()
+        {
+            var processor = new SimulatedProcessor(ProcessorType.Harmony);
+            var driver = Connected.Driver(processor);
+            var program = Connected.Defaults(driver);
+            driver.SetParams(program);
+            processor.IsStimulating = true;
+
+            ((CIIStrategyIcsConfig)program.IcsConfig).DACdischarge = (DacDischargeType)1;
+
+            var error = Assert.Throws<DriverException>(() => driver.SetParams(program));
+            Assert.Contains("DAC Discharge", error.GetBaseException().Message);
+        }
+
+        [Theory]
+        [InlineData(13, ExtendedChannelsShapes.AC2)]
+        [InlineData(12, ExtendedChannelsShapes.AC1)]
+        public void OlderFirmwareReadsTheExtendedChannelsWithoutShape(int recordSize, ExtendedChannelsShapes shapeBack)
+        {
+            var processor = new SimulatedProcessor(ProcessorType.Harmony, recordSize);
+            var driver = Connected.Driver(processor);
+            var program = Connected.Defaults(driver);
+            program.extendedChannels[0].shape = ExtendedChannelsShapes.AC2;
+            program.extendedChannels[0].sigma = 6;
+            driver.SetParams(program);
+
+            var back = (NRStrategyParams)Connected.Driver(processor).ReadProgram();
+
+            Assert.Equal(6, back.extendedChannels[0].sigma);
+            Assert.Equal(shapeBack, back.extendedChannels[0].shape);
+        }
+
+        [Fact]
+        public void SpiLoggingRecordsEveryFieldOfOneWrite()
+        {
+            var driver = Connected.Driver(ProcessorType.Harmony);
+            var program = Connected.Defaults(driver);
+            driver.SetParams(program);
+            driver.StartSpiLogging();
+
+            driver.SetParams(program);
+            var log = File.ReadAllLines("CSParams_NET.txt");
+            program.Channel(0).M = 99;
+            driver.SetParams(program);
+
+            Assert.Contains("ChannelLevels[3].Mcl = 0", log);
+            Assert.Contains(log, line => line.StartsWith("NrParams[0].NREnabled"));
+            Assert.Equal(log, File.ReadAllLines("CSParams_NET.txt"));
+        }
+    
+        [Fact]
+        public void TheDerivedStructuresFollowTheTunersChannels()
+        {
+            var processor = new SimulatedProcessor(ProcessorType.Harmony);
+            var driver = Connected.Driver(processor);
+            var program = Connected.Defaults(driver);
+            program.Channel(16).Enabled = true;
+            ((HiResStimulation)program.Stimulation).Paired = true;
+            program.agcParams.NumAgcChan = 2;
+            program.agcParams.bUseAllFrequencies = false;
+            program.agcParams.fCutoffsHz = new short[] { 500, 2000, 5500 };
+            driver.SetParams(program);
+
+            var agc0 = processor.ReadStructure(46, 0, 0, 5);
+            var agc1 = processor.ReadStructure(46, 1, 0, 5);
+            Assert.Equal(new short[] { 7, 22 }, agc0.Take(2));
+            Assert.Equal(new short[] { 29, 52 }, agc1.Take(2));
+            Assert.Equal(agc0[3] + 1, agc1[2]);
+            Assert.Equal(new short[5], processor.ReadStructure(46, 2, 0, 5));
+
+            var starts = processor.ReadStructure(15, 0, 0, 15);
+            Assert.True(starts.Skip(1).Zip(starts, (next, previous) => next > previous).All(up => up));
+
+            var mask = processor.ReadStructure(44, 0, 0, 54);
+            Assert.Equal(6, mask[6]);
+            Assert.NotEqual(0, mask[7 + 16 + 6]);
+            Assert.All(mask.Skip(7 + 16 + 13), word => Assert.Equal(0, word));
+
+            var output = processor.ReadStructure(16, 0, 0, 15);
+            Assert.Equal(16, output[0]);
+            Assert.Equal(driver.CalculateRepetitionRate(program), output[1]);
+            Assert.Equal(-1, output[12]);
+        }
+    }
+}
