@@ -1,5 +1,6 @@
 using MelneTia.Components.AuditoryHardware;
 using MelneTia.Components.AuditoryHardware.Nrs;
+using MelneTia.Components.Core;
 using Xunit;
 
 namespace AuditoryHardware.NRDriver.Tests
@@ -18,6 +19,19 @@ namespace AuditoryHardware.NRDriver.Tests
             Assert.Equal("nrs", driver.DriverInfo.DspId);
             Assert.Null(factory.CreateDspDriver("NR", null));
             Assert.Null(factory.CreateDspDriver("CIS", null));
+        }
+    
+        [Fact]
+        public void WithADriverThreadTheFactoryGivesTheProxyThatInitializesOnThatThread()
+        {
+            var thread = new InvokeQueueThread();
+
+            var driver = new NRDriverFactory { AssignedHiSide = PalioHiSide.Right }.CreateDspDriver("NRS", thread);
+
+            Assert.IsType<MelneTia.Components.AuditoryHardware.Nrs.Proxies.NRDriver>(driver);
+            Assert.Equal(PalioHiSide.Right, driver.AssignedHiSide);
+            Assert.Equal(1, thread.ExecutedCount);
+            Assert.NotNull(((StrategyDriver)driver).GetFilterList());
         }
     }
 }
