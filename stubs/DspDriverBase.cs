@@ -24,7 +24,7 @@ namespace MelneTia.Components.AuditoryHardware
         {
             DriverInfo = driverInfo;
             DriverThread = driverThread;
-            DspImageFolder = Path.Combine(Path.GetDirectoryName(typeof(DspDriverBase).Assembly.Location), "DspImages");
+            DspImageFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DspImages");
         }
 
         public DriverInfo DriverInfo { get; private set; }
