@@ -50,8 +50,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
             /// </summary>
             private void UpdateOutputParamsStructure(NRStrategyParams parameters, CIIStrategyIcsConfig icsConfig, bool paired, ProcessorType processorType)
             {
-                int extendedChannelsOn = Enumerable.Range(0, parameters.extendedChannels.Length)
-                    .Count(i => parameters.Channel(NRStrategyChannel.OriginalChannelCount + i).Enabled);
+                int extendedChannelsOn = ExtendedChannelsOn(parameters);
 
                 ALLPARAMS.OutputParamData data = new ALLPARAMS.OutputParamData();
                 data.nChansOut = (short)(TunerAssistant.nChans + extendedChannelsOn);
@@ -81,9 +80,17 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 ((HiResStimulation)parameters.Stimulation).Paired = OutputParams.Paired != 0;
             }
 
+            private static int ExtendedChannelsOn(NRStrategyParams parameters)
+            {
+                return Enumerable.Range(0, parameters.extendedChannels.Length)
+                    .Count(i => parameters.Channel(NRStrategyChannel.OriginalChannelCount + i).Enabled);
+            }
+
             /// <summary>
             /// Updates the FDAGC parameters and places the AGC channels on FFT bins and tuner channels:
-            /// AGC channel k covers the band between cutoffs k and k+1 (the last one up to the top bin).
+            /// AGC channel k covers the bins from cutoff k to cutoff k+1 (past the third cutoff: the top bin);
+            /// using all frequencies, the first starts at bin 0 and the last ends at the top bin.
+            /// The extended channels go with the last AGC channel.
             /// </summary>
             private void UpdateFDAgcParams(NRStrategyParams parameters, CSStratTunerAssistant tunerAssistant)
             {
@@ -100,6 +107,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     FDAgcParams.SetFreqCutoffHz(i, agcParams.fCutoffsHz[i]);
 
                 int topBin = NFFT / 2;
+                Func<int, int> edge = j => j < NRUsed3FreqCutoffHzArraySize ? (int)Math.Round(agcParams.fCutoffsHz[j] / FFTBIN_BW) : topBin;
                 for (int k = 0; k < MaxAgcChans; k++)
                 {
                     NRAgcChannelStructure agcChannel = AgcChannels[k];
@@ -110,8 +118,8 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     }
 
                     bool last = k == agcParams.NumAgcChan - 1;
-                    int startBin = (k == 0 && agcParams.bUseAllFrequencies) ? 0 : (int)Math.Round(agcParams.fCutoffsHz[Math.Min(k, 2)] / FFTBIN_BW);
-                    int endBin = (last && agcParams.bUseAllFrequencies) || k + 1 > 2 ? topBin : (int)Math.Round(agcParams.fCutoffsHz[k + 1] / FFTBIN_BW);
+                    int startBin = (k == 0 && agcParams.bUseAllFrequencies) ? 0 : edge(k);
+                    int endBin = (last && agcParams.bUseAllFrequencies) ? topBin : edge(k + 1);
 
                     int startChan = 0, endChan = -1;
                     for (int ch = 0; ch < tunerAssistant.nChans; ch++)
@@ -127,8 +135,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     agcChannel.BinsLim = (short)Math.Max(0, endBin - startBin);
                     agcChannel.StartChan = (short)startChan;
                     agcChannel.EndChan = (short)endChan;
-                    agcChannel.ExtraChan = (short)(last ? Enumerable.Range(0, parameters.extendedChannels.Length)
-                        .Count(i => parameters.Channel(NRStrategyChannel.OriginalChannelCount + i).Enabled) : 0);
+                    agcChannel.ExtraChan = (short)(last ? ExtendedChannelsOn(parameters) : 0);
                 }
             }
 

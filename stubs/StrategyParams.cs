@@ -98,6 +98,7 @@ namespace MelneTia.Components.AuditoryHardware
             MaximumUpdateInterval = maximumUpdateInterval;
             IcsConfig = new CIIStrategyIcsConfig { UpdateInterval = minimumUpdateInterval };
             Stimulation = new HiResStimulation();
+            Filters = new CIIStrategyFilters(FilterDesignType.Legacy);
         }
 
         public short MinimumUpdateInterval { get; private set; }
