@@ -94,14 +94,12 @@ namespace MelneTia.Components.AuditoryHardware
         protected CIIStrategyParams(short minimumUpdateInterval, short maximumUpdateInterval, bool allowDisabledChannelSpanning)
             : base(allowDisabledChannelSpanning)
         {
-            MinimumUpdateInterval = minimumUpdateInterval;
             MaximumUpdateInterval = maximumUpdateInterval;
             IcsConfig = new CIIStrategyIcsConfig { UpdateInterval = minimumUpdateInterval };
             Stimulation = new HiResStimulation();
             Filters = new CIIStrategyFilters(FilterDesignType.Legacy);
         }
 
-        public short MinimumUpdateInterval { get; private set; }
         public short MaximumUpdateInterval { get; private set; }
     }
 
