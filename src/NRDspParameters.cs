@@ -18,9 +18,6 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
             private void UpdateIcsConfigDataStructure(CIIStrategyIcsConfig icsConfig, DspDriverBase.PTABLE pulseTable)
             {
                 short[] words = pulseTable.Words;
-                if (words.Length > (int)IcsConfigDataField.PulseTableLength)
-                    throw new DriverException("The pulse table has " + words.Length + " words; the implant holds " + (int)IcsConfigDataField.PulseTableLength + ".");
-
                 for (int i = 0; i < (int)IcsConfigDataField.PulseTableLength; i++)
                     IcsConfigData.SetPulseTableEntry(i, i < words.Length ? words[i] : (short)0);
                 IcsConfigData.PulseTableLength = (short)((words.Length + 1) / 2);
@@ -51,9 +48,11 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
             private void UpdateOutputParamsStructure(NRStrategyParams parameters, CIIStrategyIcsConfig icsConfig, bool paired, ProcessorType processorType)
             {
                 int extendedChannelsOn = ExtendedChannelsOn(parameters);
+                int extendedOutputs = Enumerable.Range(1, parameters.extendedChannels.Length)
+                    .LastOrDefault(n => parameters.Channel(NRStrategyChannel.OriginalChannelCount + n - 1).Enabled);
 
                 ALLPARAMS.OutputParamData data = new ALLPARAMS.OutputParamData();
-                data.nChansOut = (short)(TunerAssistant.nChans + extendedChannelsOn);
+                data.nChansOut = (short)(TunerAssistant.nChans + extendedOutputs);
                 data.ftLongRateHz = (short)CalculateRepRate(parameters);
                 data.nMapRecsLim = (short)(NChannels + extendedChannelsOn);
                 data.bPaired = paired ? (short)(-1) : (short)0;
@@ -80,17 +79,18 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 ((HiResStimulation)parameters.Stimulation).Paired = OutputParams.Paired != 0;
             }
 
-            private static int ExtendedChannelsOn(NRStrategyParams parameters)
+            /// <summary>The enabled extended channels whose bin lies from fromBin up to (not including) toBin.</summary>
+            private int ExtendedChannelsOn(NRStrategyParams parameters, int fromBin = 0, int toBin = int.MaxValue)
             {
                 return Enumerable.Range(0, parameters.extendedChannels.Length)
-                    .Count(i => parameters.Channel(NRStrategyChannel.OriginalChannelCount + i).Enabled);
+                    .Count(i => parameters.Channel(NRStrategyChannel.OriginalChannelCount + i).Enabled
+                        && ExtChannels[i].BinInd / 2 >= fromBin && ExtChannels[i].BinInd / 2 < toBin);
             }
 
             /// <summary>
             /// Updates the FDAGC parameters and places the AGC channels on FFT bins and tuner channels:
-            /// AGC channel k covers the bins from cutoff k to cutoff k+1 (past the third cutoff: the top bin);
-            /// using all frequencies, the first starts at bin 0 and the last ends at the top bin.
-            /// The extended channels go with the last AGC channel.
+            /// the cutoffs are the crossovers, AGC channel k runs from cutoff k-1 (bin 0 for the first) to cutoff k
+            /// (the top bin for the last). Each enabled extended channel goes with the AGC channel whose band holds its bin.
             /// </summary>
             private void UpdateFDAgcParams(NRStrategyParams parameters, CSStratTunerAssistant tunerAssistant)
             {
@@ -107,7 +107,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     FDAgcParams.SetFreqCutoffHz(i, agcParams.fCutoffsHz[i]);
 
                 int topBin = NFFT / 2;
-                Func<int, int> edge = j => j < NRUsed3FreqCutoffHzArraySize ? (int)Math.Round(agcParams.fCutoffsHz[j] / FFTBIN_BW) : topBin;
+                Func<int, int> edge = j => (int)Math.Round(agcParams.fCutoffsHz[j] / FFTBIN_BW);
                 for (int k = 0; k < MaxAgcChans; k++)
                 {
                     NRAgcChannelStructure agcChannel = AgcChannels[k];
@@ -118,8 +118,8 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     }
 
                     bool last = k == agcParams.NumAgcChan - 1;
-                    int startBin = (k == 0 && agcParams.bUseAllFrequencies) ? 0 : edge(k);
-                    int endBin = (last && agcParams.bUseAllFrequencies) ? topBin : edge(k + 1);
+                    int startBin = k == 0 ? 0 : edge(k - 1);
+                    int endBin = last ? topBin : edge(k);
 
                     int startChan = 0, endChan = -1;
                     for (int ch = 0; ch < tunerAssistant.nChans; ch++)
@@ -135,7 +135,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     agcChannel.BinsLim = (short)Math.Max(0, endBin - startBin);
                     agcChannel.StartChan = (short)startChan;
                     agcChannel.EndChan = (short)endChan;
-                    agcChannel.ExtraChan = (short)(last ? ExtendedChannelsOn(parameters) : 0);
+                    agcChannel.ExtraChan = (short)ExtendedChannelsOn(parameters, startBin, last ? int.MaxValue : endBin);
                 }
             }
 

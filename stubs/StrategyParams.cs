@@ -33,11 +33,11 @@ namespace MelneTia.Components.AuditoryHardware
             return Channels[index];
         }
 
-        /// <summary>The smallest DAC range (a power of two, 256 to 2048) that holds every enabled channel's M and clip level.</summary>
+        /// <summary>The smallest stimulation range the implant knows (1024 or 2048) that holds every enabled channel's M and clip level.</summary>
         public short GetCalculatedDacMaxLevel()
         {
             var need = Channels.Where(c => c.Enabled).Select(c => Math.Max(c.M, c.Clip)).DefaultIfEmpty((short)0).Max();
-            short level = 256;
+            short level = 1024;
             while (level < need && level < 2048)
                 level *= 2;
             return level;

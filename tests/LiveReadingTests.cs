@@ -95,8 +95,8 @@ namespace AuditoryHardware.NRDriver.Tests
         public void TheIcsIdIsCachedOfflineAndKeptByTheProcessorOnline()
         {
             var offline = (StrategyDriver)new MelneTia.Components.AuditoryHardware.Nrs.NRDriverFactory().CreateDspDriver("NRS", null);
-            offline.ImplantIcsID = 4321;
-            Assert.Equal(4321, offline.ImplantIcsID);
+            offline.ImplantIcsID = 0x01020304;
+            Assert.Equal(0x01020304, offline.ImplantIcsID);
 
             var processor = new SimulatedProcessor(ProcessorType.Harmony);
             var driver = Connected.Driver(processor);

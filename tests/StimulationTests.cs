@@ -94,7 +94,7 @@ namespace AuditoryHardware.NRDriver.Tests
             driver.StartPulsedStimulation(Connected.Defaults(driver), Config(true, false), OnChannel4, true);
 
             Assert.True(driver.OptimizeGlobalStimRange);
-            Assert.Equal((short)Math.Round(300 * 32767.0 / 512), processor.ReadStructure(3, 4, 1, 1)[0]);
+            Assert.Equal((short)Math.Round(300 * 32767.0 / 1024), processor.ReadStructure(3, 4, 1, 1)[0]);
             Assert.Equal(7, processor.ReadStructure(2, 0, 513, 1)[0]);
             driver.SetupSpeechModeStim();
             Assert.False(driver.OptimizeGlobalStimRange);

@@ -147,19 +147,18 @@ namespace AuditoryHardware.NRDriver.Tests
             var processor = new SimulatedProcessor(ProcessorType.Harmony);
             var driver = Connected.Driver(processor);
             var program = Connected.Defaults(driver);
-            program.Channel(16).Enabled = true;
+            program.Channel(17).Enabled = true;
             ((HiResStimulation)program.Stimulation).Paired = true;
-            program.agcParams.NumAgcChan = 2;
-            program.agcParams.bUseAllFrequencies = false;
-            program.agcParams.fCutoffsHz = new short[] { 500, 2000, 5500 };
+            program.agcParams.NumAgcChan = 4;
+            program.agcParams.bUseAllFrequencies = true;
+            program.agcParams.fCutoffsHz = new short[] { 500, 1500, 4000 };
             driver.SetParams(program);
 
-            var agc0 = processor.ReadStructure(46, 0, 0, 5);
-            var agc1 = processor.ReadStructure(46, 1, 0, 5);
-            Assert.Equal(new short[] { 7, 22 }, agc0.Take(2));
-            Assert.Equal(new short[] { 29, 52 }, agc1.Take(2));
-            Assert.Equal(agc0[3] + 1, agc1[2]);
-            Assert.Equal(new short[5], processor.ReadStructure(46, 2, 0, 5));
+            var agc = Enumerable.Range(0, 4).Select(k => processor.ReadStructure(46, k, 0, 5)).ToArray();
+            Assert.Equal(new short[] { 0, 7, 22, 59 }, agc.Select(a => a[0]));
+            Assert.Equal(new short[] { 7, 15, 37, 69 }, agc.Select(a => a[1]));
+            Assert.All(Enumerable.Range(1, 3), k => Assert.Equal(agc[k - 1][3] + 1, agc[k][2]));
+            Assert.Equal(new short[] { 0, 0, 0, 1 }, agc.Select(a => a[4]));
 
             var starts = processor.ReadStructure(15, 0, 0, 15);
             Assert.True(starts.Skip(1).Zip(starts, (next, previous) => next > previous).All(up => up));
@@ -170,9 +169,28 @@ namespace AuditoryHardware.NRDriver.Tests
             Assert.All(mask.Skip(7 + 16 + 13), word => Assert.Equal(0, word));
 
             var output = processor.ReadStructure(16, 0, 0, 15);
-            Assert.Equal(16, output[0]);
-            Assert.Equal(driver.CalculateRepetitionRate(program), output[1]);
+            Assert.Equal(new short[] { 17, (short)driver.CalculateRepetitionRate(program), 31 }, output.Take(3));
             Assert.Equal(-1, output[12]);
+
+            program.Channel(16).Enabled = true;
+            driver.SetParams(program);
+            Assert.Equal(new short[] { 1, 0, 0, 1 }, Enumerable.Range(0, 4).Select(k => processor.ReadStructure(46, k, 4, 1)[0]));
+        }
+
+        [Fact]
+        public void ChannelsDisabledAfterAWriteLeaveNoChannelStarts()
+        {
+            var processor = new SimulatedProcessor(ProcessorType.Harmony);
+            var driver = Connected.Driver(processor);
+            var program = Connected.Defaults(driver);
+            driver.SetParams(program);
+
+            for (var i = 9; i < 16; i++)
+                program.Channel(i).Enabled = false;
+            driver.SetParams(program);
+
+            Assert.All(processor.ReadStructure(15, 0, 8, 7), entry => Assert.Equal(0, entry));
+            Assert.NotEqual(0, processor.ReadStructure(15, 0, 7, 1)[0]);
         }
     }
 }

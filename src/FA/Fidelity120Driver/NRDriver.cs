@@ -154,7 +154,10 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 DetermineFrontChans(FLowBase);
                 DetermineBinToLocMapTarget();
                 DetermineBinToLocMap();
-                for (i = 0; i < nChans; i++) mChanStartLoc[i] = BinToLocMap(BinStart(i));
+                for (i = 0; i < mChanStartLoc.Length; i++)
+                {
+                    mChanStartLoc[i] = i < nChans ? BinToLocMap(BinStart(i)) : 0;
+                }
                 moFFB.ExtendLow(FLowBase);
                 if (sTuningInfo.bExtendHigh)
                 {

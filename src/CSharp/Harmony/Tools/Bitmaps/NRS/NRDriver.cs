@@ -244,7 +244,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 					}
 					this.DriverIcsConfig.ICSID_High = highID;
 					this.DriverIcsConfig.ICSID_Low = lowID;
-					this.icsID = (Int16)value;
+					this.icsID = value;
 				}
 				catch (Exception ex)
 				{
