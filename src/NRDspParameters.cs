@@ -33,6 +33,14 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 IcsConfigData.GlobalStimRange = dacMaxLevel <= 1024 ? S2_GLOBAL_STIM_RANGE_1024 : S2_GLOBAL_STIM_RANGE_2048;
             }
 
+            /// <summary>
+            /// The DAC maximum level that the levels read from the processor were scaled with.
+            /// </summary>
+            private double StimRangeRead
+            {
+                get { return IcsConfigData.GlobalStimRange == S2_GLOBAL_STIM_RANGE_1024 ? 1024.0 : 2048.0; }
+            }
+
             private void ExtractFromIcsConfigDataStructure(CIIStrategyIcsConfig icsConfig)
             {
                 icsConfig.UpdateInterval = IcsConfigData.UpdateInterval;

@@ -52,6 +52,10 @@ namespace AuditoryHardware.NRDriver.Tests
             program.Channel(16).Enabled = true;
             driver.SetParams(program);
             Assert.Equal(2, driver.PhantomFilterCorners.Length);
+
+            ((NRStrategyFilters)program.Filters).SetFromLowPassCutoff(850);
+            driver.SetParams(program);
+            Assert.Equal(2957, driver.FilterCorners[12]); // with no upper corner, one slope from 380 Hz to the top channel's edge
         }
 
         [Fact]

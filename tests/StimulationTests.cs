@@ -96,6 +96,7 @@ namespace AuditoryHardware.NRDriver.Tests
             Assert.True(driver.OptimizeGlobalStimRange);
             Assert.Equal((short)Math.Round(300 * 32767.0 / 1024), processor.ReadStructure(3, 4, 1, 1)[0]);
             Assert.Equal(7, processor.ReadStructure(2, 0, 513, 1)[0]);
+            Assert.Equal(300, Connected.Driver(processor).ReadProgram().Channel(4).M);
             driver.SetupSpeechModeStim();
             Assert.False(driver.OptimizeGlobalStimRange);
         }

@@ -178,6 +178,20 @@ namespace AuditoryHardware.NRDriver.Tests
         }
 
         [Fact]
+        public void LowPowerWeightsPlaceEachOutputChannelInTheMiddleOfItsPair()
+        {
+            var processor = new SimulatedProcessor(ProcessorType.Harmony);
+            var driver = Connected.Driver(processor);
+            var program = Connected.Defaults(driver);
+            program.nrfp.LowPowerEnabled = true;
+            driver.SetParams(program);
+
+            var outChans = Enumerable.Range(0, 15).Select(i => processor.ReadStructure(48, i, 0, 2)).ToArray();
+            Assert.All(outChans, weights => Assert.Equal(1 << 13, weights[0]));
+            Assert.Equal(Enumerable.Range(0, 15).Select(i => (short)(256 - 512 * i)), outChans.Select(weights => weights[1]));
+        }
+
+        [Fact]
         public void ChannelsDisabledAfterAWriteLeaveNoChannelStarts()
         {
             var processor = new SimulatedProcessor(ProcessorType.Harmony);

@@ -400,14 +400,14 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     i1 = ( int )Math.Floor( db );                     // Lower Integer near Average Freq
                     i2 = ( int )Math.Ceiling( db );                   // Higher Integer near Average Freq
                     if( i1 == i2 ) {
-                        d = mdBinToLoc[ i1 + 1 ] / 512;
+                        d = mdBinToLoc[ i1 + 1 ] / 512.0;
                     } else                                           // True if we have a non-Integer Average Freq
                     {
                         d = ( mdBinToLoc[ i1 + 1 ] * ( i2 - db ) + mdBinToLoc[ i2 + 1 ] * ( db - i1 ) ) / 512;
                     }
                     i3 = mChanToElLow[ iChan ];
                     i4 = mChanToElHigh[ iChan ];
-                    d = ( d + ( mOutChans[iChan].mWeightAdd / 512 ) ) * mOutChans[iChan].mWeightMult / 12;
+                    d = ( d + ( mOutChans[iChan].mWeightAdd / 512.0 ) ) * mOutChans[iChan].mWeightMult / 12;
                     return i3 * ( 1 - d ) + i4 * d;
                 }
 

@@ -114,7 +114,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                         DetermineChanTargetFreqs(nFLowBase);
                         FLowBase = sTuningInfo.fLPCutoff;
                         nFLowBase = sTuningInfo.fIntrHz;
-                        FUpCorner = sTuningInfo.fUpperCorner;
+                        FUpCorner = sTuningInfo.fUpperCorner < 0 ? (int)mChanToTargetFH[nChans - 1] : sTuningInfo.fUpperCorner;
                         for (i = 2; i <= nChans; i++)
                         {
                             if (mChanToTargetFH[i - 1] > FUpCorner)
@@ -472,7 +472,6 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                         sHelpString = "Invalid ComputeFreqToFFTBins: chan = " + i;
                         isValid = false;
                     }
-                    return isValid;
                 }
 
                 Int64 j = 0;
@@ -512,7 +511,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
             public void GetBinToLocMap(int[] map)
             {
-                map = mdBinToLoc;
+                mdBinToLoc.CopyTo(map, 0);
             }
 
             public int GetChanStartMap(int iChan)
@@ -821,7 +820,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                         ok = sX1;
                         oHigh = sX2;
                         WeightMult = oHigh - ok;
-                        WeightAdd = ok - (i * WeightMult);
+                        WeightAdd = (ok / WeightMult) - (double)i;
                     }
 
                     mOutChans[i] = new OUTCHAN();

@@ -151,8 +151,8 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
             {
                 for (int i = 0; i < 2; i++)
                 {
-                    parameters.Channel(16 + i).M = (short)Math.Round(ExtChanLvls[i].Mcl * 2048.0 / 32767, 0);
-                    parameters.Channel(16 + i).T = (short)Math.Round(ExtChanLvls[i].Threshold * 2048.0 / 32767, 0);
+                    parameters.Channel(16 + i).M = (short)Math.Round(ExtChanLvls[i].Mcl * StimRangeRead / 32767, 0);
+                    parameters.Channel(16 + i).T = (short)Math.Round(ExtChanLvls[i].Threshold * StimRangeRead / 32767, 0);
                     parameters.Channel(16 + i).IDR = (short)Math.Round(ExtChanLvls[i].Idr / 100.0, 1);
                     parameters.Channel(16 + i).Gain = (short)Math.Round(ExtChanLvls[i].Gain / Math.Pow(2, 9) * 10);
                     SetMode(parameters.Channel(16 + i), (ModeType)ExtChanLvls[i].Mode);

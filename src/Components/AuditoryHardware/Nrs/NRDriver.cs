@@ -580,8 +580,8 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 				{
 					if (!ProcessorInfo.IsPanteraLike(processorType))
 					{
-						parameters.Channel(i + 16).T = (short)Math.Round(ExtChannels[i].Threshold * 2048.0 / 32767, 0);
-						parameters.Channel(i + 16).M = (short)Math.Round(ExtChannels[i].Mcl * 2048.0 / 32767, 0);
+						parameters.Channel(i + 16).T = (short)Math.Round(ExtChannels[i].Threshold * StimRangeRead / 32767, 0);
+						parameters.Channel(i + 16).M = (short)Math.Round(ExtChannels[i].Mcl * StimRangeRead / 32767, 0);
 						parameters.Channel(i + 16).IDR = (short)Math.Round(ExtChannels[i].Idr / 100.0, 1);
 						parameters.Channel(i + 16).Gain = (short)Math.Round(ExtChannels[i].Gain / Math.Pow(2, 9) * 10);
 						parameters.Channel(i + 16).Clip = ExtChannels[i].Clip;
@@ -696,8 +696,8 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 				{
 					StrategyChannel sc = parameters.Channels[i];
 
-					sc.M = (short)Math.Round(Levels[i].Mcl * 2048.0 / 32767, 0);
-					sc.T = (short)Math.Round(Levels[i].Threshold * 2048.0 / 32767, 0);
+					sc.M = (short)Math.Round(Levels[i].Mcl * StimRangeRead / 32767, 0);
+					sc.T = (short)Math.Round(Levels[i].Threshold * StimRangeRead / 32767, 0);
 					sc.IDR = (short)Math.Round(Levels[i].Idr / 100.0, 1);
 					sc.Gain = (short)Math.Round(Levels[i].Gain / Math.Pow(2, 9) * 10);
 					SetMode(sc, (ModeType)Levels[i].Mode);
