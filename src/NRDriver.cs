@@ -1,609 +1,753 @@
 using System;
-using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Resources;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+using MelneTia.Components.Core;
+using MelneTia.Components.AuditoryHardware;
+
+using INTERNAL_TYPE = System.Int16;
 
 namespace MelneTia.Components.AuditoryHardware.Nrs
 {
-    public partial class NRDriver : Fidelity120DriverBase, IPanteraConnectionStateProvider
-    {
-        private partial class NRDspParameters : GenericStructureDriver.DspParameters
-        {
-            private int[] frameSizes = new int[2];
-            private int[] frameOffsets = new int[2];
-            private int[] chanToSrc = new int[30];
-            private int[] chanToFrameIndex = new int[30];
-            private double[] chanToRelTime = new double[15];
-
-            public NRDspParameters(GenericStructureDriver driver, int numberOfChannels)
-                : base(numberOfChannels)
-            {
-                Driver = driver;
-
-                TunerAssistant = new CSStratTunerAssistant();
-                MapRecords = new MAPRECORD[60];
-
-                // Initialize structures
-                Common = new CssCommonStructure(Driver);
-                TuningInfo = new CssTuningInfoStructure(Driver);
-                FecsIndices = new List<CssFecsIndicesStructure>(NChannels);
-                for (var i = 0; i < NChannels; i++)
-                    FecsIndices.Add(new CssFecsIndicesStructure(Driver, i));
-                FrontEndParams = new CssFrontEndParamsStructure(Driver);
-                MapRecordTmp = new List<CssMapRecordTmpStructure>(NChannels*2);
-                for (var i = 0; i < NChannels*2; i++)
-                    MapRecordTmp.Add(new CssMapRecordTmpStructure(Driver, i));
-                BinToLoc = new CssBinToLocStructure(Driver);
-                ChanToStartMap = new CssChanToStartMapStructure(Driver);
-                IcsConfigData = new IcsConfigDataStructure(Driver);
-                Levels = new List<CssLevelsStructure>(16);
-                for (var i = 0; i < 16; i++)
-                    Levels.Add(new CssLevelsStructure(Driver, i));
-                OutputParams = new CssOutputParamsStructure(Driver);
-
-                NRParams = new NRParamsStructure(Driver);
-                NRGainTable = new NRGainTableStructure(Driver);
-                MaskParams = new NRMaskParamsStructure(Driver);
-                FDAgcParams = new NRFDAgcParamsStructure(Driver);
-                AgcChannels = new List<NRAgcChannelStructure>(4);
-                for (var i = 0; i < 4; i++)
-                    AgcChannels.Add(new NRAgcChannelStructure(Driver, i));
-                ExtChannels = new List<NRExtChannelStructure>(2);
-                for (var i = 0; i < 2; i++)
-                    ExtChannels.Add(new NRExtChannelStructure(Driver, i));
-                CssOutChannels = new List<NRCssOutChanStructure>(NChannels/2);
-                for (var i = 0; i < NChannels/2; i++)
-                    CssOutChannels.Add(new NRCssOutChanStructure(Driver, i));
-
-                PanteraPartOfConstructor(driver);
-            }
-
-            public override void Extract(StrategyParams parameters, DriverSectionData driverSectionData, ProcessorType processorType)
-            {
-                var nrParameters = (NRStrategyParams)parameters;
-
-                if (processorType == ProcessorType.Neptune)         // Neptune has a different Common structure than Pantera
-                    ExtractFromNeptuneCommonStructure(nrParameters);
-                else
-                    ExtractFromCommonStructure(parameters.Common, processorType);
-
-                if (processorType.IsPanteraLike())
-                {
-                    ExtractFromPanteraCommonStructure(nrParameters, processorType);
-                    ExtractFromPantera(nrParameters);
-                }
-
-                ExtractLPSFromCommonStructure(nrParameters);
-                ExtractFromFrontEndParamsStructure(parameters.Common);
-                ExtractFromTuningInfoStructure(nrParameters);
-                ExtractFromOutputParamsStructure(nrParameters);
-                ExtractFromLevelsStructures(nrParameters);
-                ExtractFromIcsConfigDataStructure((CIIStrategyIcsConfig)parameters.IcsConfig);
-                ExtractFromNRParamsStructure(nrParameters.nrfp);
-                ExtractFromMaskParamsStructure(nrParameters.nrfep);
-                ExtractFromFDAGCParamsStructure(nrParameters.agcParams);
-                ExtractFromAgcChannelsStructure(nrParameters.agcParams);
-                ExtractFromExtChannelsStructure(nrParameters, processorType);
-
-                TunerAssistant.Fit(new ALLPARAMS.TuningParamData(nrParameters), nrParameters);
-            }
-
-            /// <summary>
-            /// This read function is necessary for the IPanteraConnectionStateProvider interface
-            /// which requires the processorType parameter
-            /// </summary>
-            /// <param name="processorType">The Implant Processor type from the driver</param>
-            public void Read(ProcessorType processorType)
-            {
-                Read();
-
-                if (processorType.IsPanteraLike())
-                    PanteraRead();
-            }
-
-
-            public override void Read()
-            {
-                Common.Read();
-                FrontEndParams.Read();
-                for (var i = 0; i < 16; i++)
-                    Levels[i].Read();
-                RecreateExtChannelsForUploadIfNecessary();
-                ExtChannels[0].Read();
-                ExtChannels[1].Read();
-                NRParams.Read();
-                NRGainTable.Read();
-                FDAgcParams.Read();
-                for (var i = 0; i < 4; i++)
-                    AgcChannels[i].Read();
-                TuningInfo.Read();
-                OutputParams.Read();
-                IcsConfigData.ReadFields((short)512, 12);
-                MaskParams.Read();
-            }
-
-            public override void Update(GenericStructureDriver driver, StrategyParams parameters, ProcessorType processorType)
-            {
-                var nrParameters = (NRStrategyParams)parameters;
-
-                // These settings are for Neptune/Titan, etc.
-                short ElParamsIndexOffset = 0;
-                short ElParamsGroupOffset = PeaksArraySize;
-                short ChanOutGroupOffset = NChannels;
-                short WeightIndexToUse = 59;
-
-                if (processorType.IsPanteraLike())
-                {
-                    ElParamsIndexOffset = 17; // Pantera has bigger PEAKS structure, so EL_PARAMS indices must be offset
-                    ElParamsGroupOffset = NChannels;
-                    ChanOutGroupOffset = 15;
-                    WeightIndexToUse = 31;
-                }
-
-                if (((CIIStrategyFilters)nrParameters.Filters).FilterDesign == FilterDesignType.ExpansionFilter) //Expansion filters
-                    ((NRStrategyFilters)nrParameters.Filters).UpdateUpperFrequencies();
-
-                // Compile a table of mapping information for the DSP. This consists of lookup tables and
-                // a structure indicating which input streams to use for each electrode (CSS start map records)
-                TunerAssistant.Fit(new ALLPARAMS.TuningParamData(nrParameters), nrParameters);
-                // Now TunerAssistant contains the mapping information, so copy it into the driver's structures.
-                // Start by obtaining the number of output channels.
-                var numberOfOutputChannels = (short)TunerAssistant.nChans;
-
-                // Set all pulse stream settings to 'dummy' stream, to be overridden by active streams
-                for (var i = 0; i < MapRecords.Length; i++)
-                {
-                    MapRecords[i].ChanOutIndex = 29;
-                    MapRecords[i].elParamsIndex = ElParamsIndexOffset;
-                    MapRecords[i].weightIndex = WeightIndexToUse;
-                }
-
-                var peaVBel = new DspDriverBase.PTABLE();
-
-                var paired = ((HiResStimulation)nrParameters.Stimulation).Paired;
-                int curFrameOffsetToUse = NChannels;
-
-                int curFrameOffset = 0;
-
-                // Add phantom channel if enabled
-                if (nrParameters.Channel(16).Enabled)
-                {
-                    int framePosition = curFrameOffsetToUse + curFrameOffset;
-                    MapRecords[framePosition].ChanOutIndex = (short)TunerAssistant.nChans;
-                    MapRecords[framePosition].elParamsIndex = 16;
-                    MapRecords[framePosition].weightIndex = ElParamsGroupOffset;
-                }
-
-                // Create the pulse table accounting for pairing and virtual channels
-                BuildPulseTable(peaVBel, TunerAssistant, paired, numberOfOutputChannels, nrParameters);
-
-                // Create mappings for each stim site
-                for (short channel = 0; channel < numberOfOutputChannels; channel++)
-                {
-                    // Each stim site is processed in two systems. Hence, we set a physical channel and a virtual channel
-                    int src = chanToSrc[channel];
-                    int frameIndex = chanToFrameIndex[channel];
-                    src = frameSizes[frameIndex] - 1 - src;
-
-                    // Virtual channels
-                    short lowVirtualChannel = (short)TunerAssistant.ChanToElLowVirtual(channel);
-                    short highVirtualChannel = (short)TunerAssistant.ChanToElHighVirtual(channel);
-                    int framePosition = src + frameOffsets[frameIndex];
-
-                    MapRecords[framePosition].ChanOutIndex = channel;
-                    MapRecords[framePosition].elParamsIndex = lowVirtualChannel;
-                    MapRecords[framePosition].weightIndex = channel;
-
-                    MapRecords[framePosition + 1].ChanOutIndex = channel;
-                    MapRecords[framePosition + 1].elParamsIndex = highVirtualChannel;
-                    MapRecords[framePosition + 1].weightIndex = (short)(channel + ChanOutGroupOffset);
-                }
-
-                // Add any extended channels
-                for (var ech = (short)(nrParameters.extendedChannels.Length - 1); ech >= 0; ech--)
-                {
-                    if (nrParameters.Channel(ech + 16).Enabled)
-                    {
-                        int framePosition = curFrameOffsetToUse + curFrameOffset++;
-                        MapRecords[framePosition].ChanOutIndex = (short)(TunerAssistant.nChans + ech);
-                        MapRecords[framePosition].elParamsIndex = (short)(16 + ech);
-                        MapRecords[framePosition].weightIndex = ElParamsGroupOffset;
-                    }
-                }
-
-                // Update NRParams structure
-                UpdateNRParams(nrParameters);
-
-                // Update AGC channel structures
-                UpdateAgcChannels(nrParameters);
-
-                // Update CssChanOut structure, used to configure the CSS
-                UpdateCssChanOut(TunerAssistant);
-
-                // Update other non-NR strategy settings for all processor types
-                UpdateCommonStructure(parameters, processorType);
-                UpdateLPS(nrParameters);
-                UpdateTuningInfoStructure(parameters);
-                UpdateFrontEndParams(parameters.Common);
-
-                // Update settings that are unique to CIS (CSS) and non-CIS (FECS, SPR)
-                UpdateFecs(TunerAssistant);
-                UpdateExtChannels(nrParameters, TunerAssistant, processorType);
-                UpdateFDAgcParams(nrParameters, TunerAssistant);
-                UpdateMaskParams(nrParameters, TunerAssistant);
-
-                UpdateMapRecordTmpStructure();
-                UpdateBinToLocMapStructure();
-                UpdateChanToStartMapStructure();
-
-                // Output parameter settings
-                UpdateLevels(nrParameters, parameters, processorType);
-                HiResStimulation stimulation = (HiResStimulation)parameters.Stimulation;
-
-                UpdateOutputParamsStructure(nrParameters, (CIIStrategyIcsConfig)parameters.IcsConfig, stimulation.Paired, processorType);
-
-                UpdateIcsConfigDataStructure((CIIStrategyIcsConfig)parameters.IcsConfig, peaVBel);
-                if (IcsConfigData.DirtyFieldCount > 0)
-                {
-                    var pulseTable = new short[IcsConfigData.PulseTableLength * 2];
-                    Array.Copy(IcsConfigData.Data, pulseTable, pulseTable.Length);
-                    StrategyDriver.VerifyPulseTableBalance(pulseTable, 16);
-                    StrategyDriver.DumpPulseTableAndRelatedInfo(GetStimName(nrParameters), stimulation.Paired, pulseTable);
-                }
-                if (processorType.IsPanteraLike())
-                    UpdatePantera(parameters, processorType);
-
-                UpdateToMonitorLock(processorType);
-            }
-
-            private string GetStimName(NRStrategyParams nrParameters)
-            {
-                if (nrParameters.nrfp.LowPowerEnabled == false)
-                {
-                    return "Fidelity 120";
-                }
-
-                if (nrParameters.IsPhantomChannelEnabled() == false)
-                {
-                    return "Optima";
-                }
-
-                return "Phantom";
-            }
-
-            private void UpdateToMonitorLock(ProcessorType processorType)
-            {
-                if (Driver.IsMonitorLockActive())
-                {
-                    Common.StimRF = 15;
-                    Common.EnableRFOptFlag = GetEnableRFOptFlagWord(RFOptType.Disable, PowerModeType.Synchronous, processorType);
-                }
-            }
-
-            public override bool IsSetToMonitorLock(ProcessorType processorType)
-            {
-                int nonTankMode = 0;
-                if (GetProcessorPlatform(processorType) == DSPPlatformType.DspDsc || GetProcessorPlatform(processorType) == DSPPlatformType.IosDsc)
-                {
-                    nonTankMode = 0x10;
-                }
-
-                return (this.Common.StimRF == 15 && (this.Common.EnableRFOptFlag & 0x1F) == nonTankMode);
-            }
-
-            public override void Write(GenericStructureDriver.WriteMode writeMode, ProcessorType processorType)
-            {
-                Common.Write(writeMode);
-                TuningInfo.Write(writeMode);
-                FrontEndParams.Write(writeMode);
-                foreach (var fecs in FecsIndices)
-                    fecs.Write(writeMode);
-                foreach (var mapRecordTmp in MapRecordTmp)
-                    mapRecordTmp.Write(writeMode);
-                BinToLoc.Write(writeMode);
-                ChanToStartMap.Write(writeMode);
-                foreach (var level in Levels)
-                    level.Write(writeMode);
-                OutputParams.Write(writeMode);
-                FDAgcParams.Write(writeMode);
-                NRParams.Write(writeMode);
-                NRGainTable.Write(writeMode);
-                MaskParams.Write(writeMode);
-                foreach (var agcCh in AgcChannels)
-                    agcCh.Write(writeMode);
-                foreach (var extCh in ExtChannels)
-                    extCh.Write(writeMode);
-                foreach (var cssOutCh in CssOutChannels)
-                    cssOutCh.Write(writeMode);
-                IcsConfigData.Write(writeMode);
-
-                if (processorType.IsPanteraLike())
-                    PanteraWrite(writeMode);
-            }
-
-            public override bool WriteRequiresStopStim(GenericStructureDriver.WriteMode writeMode)
-            {
-                if (writeMode == WriteMode.WriteDefaultStructures)
-                {
-                    return true;
-                }
-
-                if (Common.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                if (TuningInfo.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                foreach (var fecs in FecsIndices)
-                {
-                    if (fecs.WriteRequiresStopStim())
-                        return true;
-                }
-
-                if (FrontEndParams.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                foreach (var mapRecordTmp in MapRecordTmp)
-                {
-                    if (mapRecordTmp.WriteRequiresStopStim())
-                        return true;
-                }
-
-                if (BinToLoc.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                if (ChanToStartMap.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                if (IcsConfigData.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                foreach (var level in Levels)
-                {
-                    if (level.WriteRequiresStopStim())
-                        return true;
-                }
-
-                if (OutputParams.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                if (NRParams.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                if (MaskParams.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                if (FDAgcParams.WriteRequiresStopStim())
-                {
-                    return true;
-                }
-
-                foreach (var agcCh in AgcChannels)
-                {
-                    if (agcCh.WriteRequiresStopStim())
-                        return true;
-                }
-
-                foreach (var extCh in ExtChannels)
-                {
-                    if (extCh.WriteRequiresStopStim())
-                        return true;
-                }
-
-                foreach (var cssOutCh in CssOutChannels)
-                {
-                    if (cssOutCh.WriteRequiresStopStim())
-                        return true;
-                }
-
-                return false;
-            }
-
-            internal void UpdateLPS(NRStrategyParams nrParameters)
-            {
-                if (nrParameters.nrfp.LowPowerEnabled)
-                    Common.EnableRFOptFlag |= 0x40;
-            }
-
-            internal void ExtractLPSFromCommonStructure(NRStrategyParams nrParameters)
-            {
-                nrParameters.nrfp.LowPowerEnabled = (Common.EnableRFOptFlag & 0x40) != 0;
-            }
-
-            internal void UpdateCommonStructure(StrategyParams parameters,ProcessorType processorType)
-            {
-                StrategyCommon common = parameters.Common;
-
-                Common.VolSens = (short)common.VolSens;
-                Common.VolDefault = common.VolDefault;
-                Common.CWVolRange = GetVolumeRangeWord(common.CWvolRange);
-                Common.CCWVolRange = GetVolumeRangeWord(common.CCWvolRange);
-                Common.SensDefault = GetSensDefaultWord(parameters, processorType);
-                Common.MicMuxSel = GetMicMuxWord(common, processorType);
-                Common.MicMuxChanged = 0;
-                Common.StimRF = common.StimRFlevel;
-                if (processorType == ProcessorType.Neptune || processorType == ProcessorType.NaidaNonQ90)
-                    Common.RelockBuzzer = GetNeptuneBuzzerWord(parameters);
-                else
-                    Common.RelockBuzzer = (short)common.RelockBuzzer;
-                Common.BattBuzzer = (short)common.BattBuzzer;
-                if (processorType == ProcessorType.Neptune || processorType == ProcessorType.NaidaNonQ90)
-                    Common.StatusLed = GetNeptuneLedWord(parameters);
-                else if (processorType == ProcessorType.Pantera)
-                    Common.StatusLed = GetPanteraLedWord(parameters);
-                else if (processorType == ProcessorType.NaidaQ90)
-                    Common.StatusLed = GetNaidaQ90LedWord(parameters);
-                else if (processorType == ProcessorType.NaidaQ30)
-                    Common.StatusLed = GetNaidaQ30LedWord(parameters);
-                else
-                    Common.StatusLed = (short)common.StatusLed;
-
-                Common.TargetTankV = GetTankVoltageWord(common.TargetTankV);
-                Common.EnableRFOptFlag = GetEnableRFOptFlagWord(common, processorType);
-                Common.LockCheckInterval = common.LockCheckInterval;
-            }
-
-            internal void ExtractFromCommonStructure(StrategyCommon strategyCommon, ProcessorType processorType)
-            {
-                strategyCommon.VolSens = (VolSensType)Common.VolSens;
-                strategyCommon.VolDefault = Common.VolDefault;
-                strategyCommon.CWvolRange = GetVolumeRangeValue(Common.CWVolRange);
-                strategyCommon.CCWvolRange = GetVolumeRangeValue(Common.CCWVolRange);
-                strategyCommon.SensDefault = Common.SensDefault;
-                var micMuxWord = Common.MicMuxSel;
-                StrategyDriver.ExtractFromMicMuxWord(micMuxWord, processorType, strategyCommon, Driver.SupportsStructuresAfterSoundWave22());
-                strategyCommon.StimRFlevel = Common.StimRF;
-                strategyCommon.RelockBuzzer = (ProcessorFeature)Common.RelockBuzzer;
-                strategyCommon.BattBuzzer = (ProcessorFeature)Common.BattBuzzer;
-                if (!processorType.IsPanteraLike())
-                {
-                       strategyCommon.StatusLed = (ProcessorFeature)Common.StatusLed;
-                }
-                strategyCommon.TargetTankV = GetTankVoltageValue(Common.TargetTankV);
-                short indicatorFlag = Common.EnableRFOptFlag;
-                strategyCommon.EnableRFOptFlag = (RFOptType)(indicatorFlag & 0xF);
-                strategyCommon.PowerMode = ((indicatorFlag & 0x10) != 0) ? PowerModeType.Synchronous : PowerModeType.Asynchronous;
-                strategyCommon.LockCheckInterval = Common.LockCheckInterval;
-            }
-
-            internal void ExtractFromNeptuneCommonStructure(StrategyParams parameters)
-            {
-                StrategyCommon strategyCommon = parameters.Common;
-                strategyCommon.VolSens = (VolSensType)Common.VolSens;
-                strategyCommon.VolDefault = Common.VolDefault;
-                strategyCommon.CWvolRange = GetVolumeRangeValue(Common.CWVolRange);
-                strategyCommon.CCWvolRange = GetVolumeRangeValue(Common.CCWVolRange);
-                strategyCommon.SensDefault = GetSensDefaultValue(Common.SensDefault);
-
-                var micMuxSel = Common.MicMuxSel;
-                strategyCommon.MicMuxSel = (MicMuxSelType)(micMuxSel & 0x7);
-                strategyCommon.TeleCoil = (micMuxSel & (1 << CommonMicMuxSelTeleCoilBitPostion)) != 0 ? ProcessorFeature.Enabled : ProcessorFeature.Disabled;
-                strategyCommon.StimRFlevel = Common.StimRF;
-                ExtractNeptuneAlarmFeatures(Common.RelockBuzzer, Common.StatusLed, Common.SensDefault, parameters);
-                strategyCommon.TargetTankV = GetTankVoltageValue(Common.TargetTankV);
-                short indicatorFlag = Common.EnableRFOptFlag;
-                strategyCommon.EnableRFOptFlag = (RFOptType)(indicatorFlag & 0xF);
-                strategyCommon.PowerMode = ((indicatorFlag & 0x10) != 0) ? PowerModeType.Synchronous : PowerModeType.Asynchronous;
-                strategyCommon.LockCheckInterval = Common.LockCheckInterval;
-            }
-
-            private static void ExtractNeptuneAlarmFeatures(short relockBuzzerWord, short battBuzzerWord, short sensDefaultWord, StrategyParams parameters)
-            {
-                var produc = (NeptuneProcessorFeatures)parameters.ProcessorFeaturesSet.Get(ProcessorType.Neptune);
-
-                var ulVal = (relockBuzzerWord & 1) | ((battBuzzerWord & 1) << 1);
-                switch (ulVal)
-                {
-                    case 0:
-                        produc.UnlockedAlarm = ProcessorAlarmFeature.Disabled;
-                        break;
-                    case 1:
-                        produc.UnlockedAlarm = ProcessorAlarmFeature.Led1Only;
-                        break;
-                    case 2:
-                        produc.UnlockedAlarm = ProcessorAlarmFeature.BuzzerOnly;
-                        break;
-                    case 3:
-                        produc.UnlockedAlarm = ProcessorAlarmFeature.LedAndBuzzer;
-                        break;
-                }
-
-                ulVal = ((relockBuzzerWord & 2) >> 1) | (battBuzzerWord & 2);
-                switch (ulVal)
-                {
-                    case 0:
-                        produc.UnassociatedImplantAlarm = ProcessorAlarmFeature.Disabled;
-                        break;
-                    case 1:
-                        produc.UnassociatedImplantAlarm = ProcessorAlarmFeature.Led1Only;
-                        break;
-                    case 2:
-                        produc.UnassociatedImplantAlarm = ProcessorAlarmFeature.BuzzerOnly;
-                        break;
-                    case 3:
-                        produc.UnassociatedImplantAlarm = ProcessorAlarmFeature.LedAndBuzzer;
-                        break;
-                }
-
-                ulVal = ((relockBuzzerWord & 4) >> 2) | ((battBuzzerWord & 4) >> 1);
-                switch (ulVal)
-                {
-                    case 0:
-                        produc.LowBatteryAlarm = ProcessorAlarmFeature.Disabled;
-                        break;
-                    case 1:
-                        produc.LowBatteryAlarm = ProcessorAlarmFeature.Led1Only;
-                        break;
-                    case 2:
-                        produc.LowBatteryAlarm = ProcessorAlarmFeature.BuzzerOnly;
-                        break;
-                    case 3:
-                        produc.LowBatteryAlarm = ProcessorAlarmFeature.LedAndBuzzer;
-                        break;
-                }
-
-                ulVal = ((relockBuzzerWord & 8) >> 3) | ((battBuzzerWord & 8) >> 2);
-                switch (ulVal)
-                {
-                    case 0:
-                        produc.SleepModeAlarm = ProcessorAlarmFeature.Disabled;
-                        break;
-                    case 1:
-                        produc.SleepModeAlarm = ProcessorAlarmFeature.Led1Only;
-                        break;
-                    case 2:
-                        produc.SleepModeAlarm = ProcessorAlarmFeature.BuzzerOnly;
-                        break;
-                    case 3:
-                        produc.SleepModeAlarm = ProcessorAlarmFeature.LedAndBuzzer;
-                        break;
-                }
-
-                ulVal = ((relockBuzzerWord & 16) >> 4) | ((battBuzzerWord & 16) >> 3);
-                switch (ulVal)
-                {
-                    case 0:
-                        produc.SystemErrorAlarm = ProcessorAlarmFeature.Disabled;
-                        break;
-                    case 1:
-                        produc.SystemErrorAlarm = ProcessorAlarmFeature.Led1Only;
-                        break;
-                    case 2:
-                        produc.SystemErrorAlarm = ProcessorAlarmFeature.BuzzerOnly;
-                        break;
-                    case 3:
-                        produc.SystemErrorAlarm = ProcessorAlarmFeature.LedAndBuzzer;
-                        break;
-                }
-
-                if ((battBuzzerWord & 32) != 0)
-                {
-                    produc.AgcInCompressionLed = ProcessorFeature.Enabled;
-                }
-                else
-                {
-                    produc.AgcInCompressionLed = ProcessorFeature.Disabled;
-                }
-
-                produc.LockSensitivity = GetLockSensitivityValue(sensDefaultWord);
-                parameters.ProcessorFeaturesSet.Set(produc);
-            }
-        }
-    }
+	public partial class NRDriver : Fidelity120DriverBase, IPanteraConnectionStateProvider
+	{
+		#region Fields
+
+		private const int FS = 17400;
+		private const int NFFT = 256;
+		public const double FFTBIN_BW = (double)FS / (double)NFFT;
+
+		private const string DspID = "nrs";
+		private const string DriverID = DspID;
+		private const string DriverName = "NRDriver";
+		private const string DriverDescription = "NR Stimulation";
+
+		private const short MIN_UI = 20;
+		private const short MAX_UI = 255;
+		private const short MAX_NUM_CHANS = 16;
+		private const short DEFAULT_RF = 7;
+
+		private const int PhantomChannelIndex = 16;
+
+		private const int PeaksArraySize = 18;
+		private const int NElectrodes = 16;
+		private const int NElectrodesMinusOne = NElectrodes - 1;
+		private const int MaxFrames = 2;
+
+		private const int MAXCHANSNR = NElectrodes - 1;
+		private const int SNR_TO_GAIN_MAP_SIZE = 64;
+		public const int GainMapSize = SNR_TO_GAIN_MAP_SIZE;
+		public const int MaxMask = MAXCHANSNR;
+
+		private const int INVALID_ADDRESS = Int32.MaxValue;
+		private const short S2_GLOBAL_STIM_RANGE_2048 = 15;
+		private const short S2_GLOBAL_STIM_RANGE_1024 = 7;
+
+
+		public event EventHandler RefreshDSPcompleted;
+
+		private NRDspParameters dspParameters;
+		private double[] _noiseModeGainsDb;
+		private int icsID;
+		private NRStrategyParams moCachedParams;
+
+		private bool AllDirty = true;
+
+		private double[,] FILT_CORR_LOG2 = new double[,]
+		{
+			{ 16384, 15703, 13156, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384 },
+			{ 16384, 16030, 15022, 12703, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384 },
+			{ 16383, 16384, 15702, 14701, 12469, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384 },
+			{ 16035, 16384, 15290, 14720, 14047, 11771, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384 },
+			{ 16384, 16384, 16039, 15289, 14722, 14049, 11851, 16384, 16384, 16384, 16384, 16384, 16384, 16384, 16384 },
+			{ 15869, 16384, 15872, 15528, 14772, 14208, 13669, 11370, 16384, 16384, 16384, 16384, 16384, 16384, 16384 },
+			{ 16384, 16378, 16383, 15870, 15097, 14773, 14208, 13669, 11429, 16384, 16384, 16384, 16384, 16384, 16384 },
+			{ 15571, 16384, 15571, 15573, 14715, 14281, 13964, 13397, 13054, 10643, 16384, 16384, 16384, 16384, 16384 },
+			{ 15559, 16372, 16384, 15560, 15049, 15042, 14269, 13708, 13599, 13040, 10683, 16384, 16384, 16384, 16384 },
+			{ 13911, 14723, 16384, 13910, 13907, 13398, 13045, 12625, 12300, 11950, 11389, 9074, 16384, 16384, 16384 },
+			{ 13924, 16384, 14744, 14741, 13925, 13929, 13407, 13057, 12637, 12313, 11965, 11559, 9117, 16384, 16384 },
+			{ 14744, 14738, 16384, 14748, 13924, 13926, 13923, 13404, 13058, 12637, 12316, 11964, 11747, 9142, 16384 },
+			{ 14744, 14738, 16384, 14748, 14746, 14741, 13928, 13406, 13402, 13063, 12634, 12318, 12075, 11747, 9153 }
+		};
+
+		#endregion
+
+		#region Constructors
+
+		public NRDriver(InvokeQueueThread driverThread)
+			: base(
+				new DriverInfo(DspID, 3, 0, 0, DriverName, DriverDescription),
+				driverThread)
+		{
+			base.AssignedHiSide = PalioHiSide.None;
+
+			this.ThreadSafeInitialize();
+		}
+
+		public NRDriver(InvokeQueueThread driverThread, PalioHiSide assignedHiSide)
+			: base(
+				new DriverInfo(DspID, 3, 0, 0, DriverName, DriverDescription),
+				driverThread)
+		{
+			base.AssignedHiSide = assignedHiSide;
+
+			this.ThreadSafeInitialize();
+		}
+
+		[Proxy]
+		protected virtual void ThreadSafeInitialize()
+		{
+			this.moCachedParams = (NRStrategyParams)this.GetDefaultParams();
+			this.dspParameters = new NRDspParameters(this, NElectrodes);
+			this.AllDirty = true;
+		}
+
+		#endregion
+
+		#region Stimulation Range and Noise Mode
+
+		public bool OptimizeGlobalStimRange { get; private set; }
+
+		internal bool ApplyNoiseModeGain { get; private set; }
+
+		internal double NoiseModeGainDb(int iEl)
+		{
+			if (!this.ApplyNoiseModeGain)
+			{
+				throw new InvalidOperationException(
+					"NoiseModeGainDb must only be called when ApplyNoiseModeGain is true.");
+			}
+			if (this._noiseModeGainsDb == null)
+			{
+				throw new InvalidOperationException(
+					"NoiseModeGainDb must only be called when _noiseModeGainsDb is not null.");
+			}
+			if (iEl < 0 || iEl >= this._noiseModeGainsDb.Length)
+			{
+				throw new ArgumentOutOfRangeException("iEl");
+			}
+			return this._noiseModeGainsDb[iEl];
+		}
+
+		#endregion
+
+		#region NO2 Stuff
+
+		protected override StrategyParams CachedParameters
+		{
+			get { return (StrategyParams)this.moCachedParams.Clone(); }
+			set { this.moCachedParams = (NRStrategyParams)value; }
+		}
+
+		protected override string GetImageFileName(ProcessorInfo processorInfo)
+		{
+			switch (processorInfo.Type)
+			{
+				case ProcessorType.Harmony:
+				case ProcessorType.Neptune:
+					return DriverID + "_" + GetDefaultDspFileNameProcessorSuffix(processorInfo.Type);
+				default:
+					return String.Empty;
+			}
+		}
+
+		public override string GetProgramDspType(ProcessorType processorType)
+		{
+			return DriverID;
+		}
+
+		protected override string DriverResourceRootName
+		{
+			get { return NRDriver.DriverName; }
+		}
+
+		protected override string DriverResourceFullName
+		{
+			get { return "MelneTia.Components.AuditoryHardware.Nrs." + this.DriverResourceRootName; }
+		}
+
+		protected override string SpiLogFileName
+		{
+			get { return "CSParams_NET.txt"; }
+		}
+
+		protected override int MinPulseWidthInBaseUpdateIntervals
+		{
+			get { return MIN_UI; }
+		}
+
+		public bool IsPhantomChannelEnabled
+		{
+			get { return this.moCachedParams.IsPhantomChannelEnabled(); }
+		}
+
+		public override Int16[] GetDriverSectionData()
+		{
+			// The old NRDriver Parameters section (with these comments) is deprecated and defunct.
+			// Clients should call NRDriver::IcsID to get the new NRDriver Parameters
+			return null;
+		}
+
+		public override void SetDriverSectionData(Int16[] driverData)
+		{
+			// The old NRDriver Parameters section (with these comments) is deprecated and defunct.
+			// Clients should call NRDriver::IcsID to set the new NRDriver Parameters
+			return;
+		}
+
+		public override string GetGenericStructureName(int id)
+		{
+			if (Enum.IsDefined(typeof(NRStructureType), id))
+			{
+				return ((NRStructureType)id).ToString();
+			}
+
+			return base.GetGenericStructureName(id);
+		}
+
+		protected override int IcsID
+		{
+			get
+			{
+				try
+				{
+					if (this.IsDriverOnline)
+					{
+						Int16[] ics = base.GetGenericStructureFields(
+							GenericStructureType.OtherChannelData, 0x020A, 2);
+						return base.PackIcsID(ics[0], ics[1]);
+					}
+					return this.icsID;
+				}
+				catch (Exception ex)
+				{
+					throw new DriverException("Failed getting IcsID", ex);
+				}
+			}
+			set
+			{
+				try
+				{
+					Int16 lowID, highID;
+					base.UnpackIcsID((int)value, out highID, out lowID);
+					if (this.IsDriverOnline)
+					{
+						Int16[] dat = new Int16[] { highID, lowID };
+						base.SetGenericStructureFields(
+							GenericStructureType.OtherChannelData,
+							true,
+							0x020A,
+							dat);
+					}
+					this.DriverIcsConfig.ICSID_High = highID;
+					this.DriverIcsConfig.ICSID_Low = lowID;
+					this.icsID = value;
+				}
+				catch (Exception ex)
+				{
+					throw new DriverException("Failed setting IcsID", ex);
+				}
+			}
+		}
+
+		protected override bool SupportsEasFilters
+		{
+			get { return true; }
+		}
+
+		public override FilterInfo[] GetFilterList()
+		{
+			return GetFilters(this.DriverParameters as NRStrategyParams);
+		}
+
+		protected override void ForceRelock()
+		{
+			dspParameters.IcsConfigData.WriteField(true, (short)514);
+		}
+
+		public override bool IsSetToMonitorLock()
+		{
+			return dspParameters.IsSetToMonitorLock(
+				this.ConnectedProcessorType);
+		}
+
+		public override StimulationPeakData Peaks
+		{
+			get
+			{
+				try
+				{
+					int ramAddress, ramCount;
+
+					// Package the Peak results into this array
+					Int16[] peaks = new Int16[PeaksArraySize];
+					Int16[] peaks2 = new Int16[PeaksArraySize];
+
+					UserCommandResponse result = this.SendUserCommand(
+						DspOpCode.GetPeaks);
+
+					// Validate response packet details
+
+					if (!result.HasValidResult(true, true))
+					{
+						throw new AuditoryHardwareException(
+							"GET_PEAKS command failed");
+					}
+					if (result.ReturnData == null ||
+						result.ReturnData.Length != 4)
+					{
+						throw new AuditoryHardwareException(
+							"Return data for GET_PEAKS did not have the expected size.");
+					}
+
+					// The first frames returned are the output peaks
+					// start RAM address:
+					ramAddress = result.ReturnData[0];
+					// number of peaks that follows
+					ramCount = result.ReturnData[1];
+					if (ramCount <= 0 || ramCount > PeaksArraySize)
+					{
+						throw new AuditoryHardwareException(
+							string.Format("Invalid count for output peaks: {0}", ramCount));
+					}
+
+					// get RAM content
+					Int16[] data;
+					base.ReadRam(ramAddress, ramCount, out data);
+
+					// if returned data failed
+					string s;
+					if (data == null ||
+						data.Length != ramCount)
+					{
+						s = string.Format("Data returned for output peaks did not have the expected size (expected: {0}, actual: {1}).",
+							ramCount,
+							(data == null ? 0 : data.Length));
+						throw new AuditoryHardwareException(s);
+					}
+
+					// get dac max level and scale the peaks into current
+					Int16 dacMaxLevel =
+						OptimizeGlobalStimRange ?
+						this.DriverParameters.GetCalculatedDacMaxLevel() :
+						(short)2048;
+					for (int i = 0; i < ramCount; i++)
+					{
+						peaks2[i] = (short)(data[i] / 255.0 * dacMaxLevel);
+					}
+
+					// Report the input peaks back
+					// start RAM address:
+					ramAddress = result.ReturnData[2];
+					// number of peaks that follows
+					ramCount = result.ReturnData[3];
+					if (ramCount <= 0 || ramCount > PeaksArraySize)
+					{
+						throw new AuditoryHardwareException(
+							string.Format("Invalid count for input peaks: {0}", ramCount));
+					}
+
+					// get RAM content
+					base.ReadRam(ramAddress, ramCount, out data);
+
+					if (data == null ||
+						data.Length != ramCount)
+					{
+						s = string.Format("Data returned for input peaks did not have the expected size (expected: {0}, actual: {1}).",
+							ramCount,
+							(data == null ? 0 : data.Length));
+						throw new AuditoryHardwareException(s);
+					}
+
+					CSStratTunerAssistant ta = this.dspParameters.TunerAssistant;
+
+					for (int i = 0; i < ramCount; i++)
+					{
+						double lp2 = data[i] / Math.Pow(2, 11);
+						Int16 linPeaks;
+						if (lp2 == 0)
+						{
+							linPeaks = 0;
+						}
+						else
+						{
+							linPeaks = (Int16)Math.Pow(2, lp2);
+						}
+						data[i] = linPeaks;
+					}
+
+					// intialize the arrays
+					for (int i = 0; i < peaks.Length; i++)
+					{
+						peaks[i] = -1;
+					}
+
+					if (ramCount < ta.nChans)
+					{
+						s = string.Format("Length of data returned for input peaks ({0}) should have been at least {1}.",
+							ramCount,
+							ta.nChans);
+						throw new AuditoryHardwareException(s);
+					}
+					int lo, hi;
+					for (int i = 0; i < ta.nChans; i++)
+					{
+						lo = ta.ChanToElLow(i);
+						hi = ta.ChanToElHigh(i);
+						if (peaks[lo] >= 0)
+							peaks[lo] = (short)((peaks[lo] + data[i]) / 2);
+						else
+							peaks[lo] = (short)data[i];
+
+						if (peaks[hi] >= 0)
+							peaks[hi] = (short)((peaks[hi] + data[i]) / 2);
+						else
+							peaks[hi] = (short)data[i];
+					}
+
+					// For all the electrodes not assigned above, initialize them to 0
+					for (int i = 0; i < peaks.Length; i++)
+					{
+						if (peaks[i] < 0)
+						{
+							peaks[i] = 0;
+						}
+					}
+					short j = NElectrodes;
+
+					for (int i = ta.nChans; i < ramCount; i++)
+					{
+						if (j < (PeaksArraySize))
+						{
+							peaks[j++] = data[i]; // expand the input window, if possible
+						}
+					}
+
+					if (!this.DriverChannels[PhantomChannelIndex].Enabled)
+					{
+						peaks[PhantomChannelIndex] = 0;
+					}
+					if (!this.DriverChannels[PhantomChannelIndex + 1].Enabled)
+					{
+						peaks[PhantomChannelIndex + 1] = 0;
+					}
+
+					for (int i = 0; i < NElectrodes; ++i)
+					{
+						if (!this.DriverChannels[i].Enabled)
+						{
+							if ((peaks[i] < 0) || (peaks2[i] < 0))
+							{
+								if (System.Diagnostics.Debugger.IsAttached)
+								{
+									System.Diagnostics.Debugger.Break();
+								}
+							}
+						}
+					}
+
+					return base.CreateNewInstanceOfStimulationPeakData(
+						PeaksArraySize,
+						peaks,
+						peaks2);
+				}
+				catch (AuditoryHardwareException ex)
+				{
+					throw new DriverException("Failed getting Peaks", ex);
+				}
+			}
+		}
+
+		public override double GetTankVoltage()
+		{
+			try
+			{
+				this.SendUserCommand(DspOpCode.GetTankVoltage);
+				short res = this.ICSreg(0x20);
+
+				if (res < 0)
+				{
+					throw new DriverException("Failed Getting Tank Voltage");
+				}
+
+				return (double)(res / 255.0 * (20.5 - 3) + 3);
+			}
+			catch (Exception ex)
+			{
+				throw new DriverException("Failed Getting Tank Voltage", ex);
+			}
+		}
+
+		public virtual void GetIdleStats(out long IdleCnt, out long busycount)
+		{
+			UserCommandResponse idleTime;
+			idleTime = base.SendUserCommand(
+				DspOpCode.GetIdleStats,
+				null);
+			IdleCnt = idleTime.ReturnData[0];
+			busycount = idleTime.ReturnData[1];
+		}
+
+		[Proxy]
+		protected internal virtual void Write_ICS_Reg(short addr, short data)
+		{
+			short[] dat = { addr, data };
+			base.SendUserCommand(
+				DspOpCode.CsWriteIcsReg,
+				dat);
+		}
+
+		[Proxy]
+		protected internal virtual void Read_ICS_Reg(short addr, out short ICSdata)
+		{
+			UserCommandResponse i;
+			short[] args = { addr };
+			i = base.SendUserCommand(DspOpCode.CsReadIcsReg,
+				args);
+			ICSdata = i.ReturnData[0];
+		}
+
+		#endregion
+
+		#region Resource Reading Functions
+
+		public static void WriteResourceFile(
+			string fileNamePath,
+			IResourceWriter imageResourceWriter)
+		{
+			Int16[] prog = null;
+			string fileName = string.Empty;
+			System.Collections.Specialized.NameValueCollection itemMap = null;
+
+			NRDriver drv = new NRDriver(null);
+			DspProgramInfo dspProgInfo = drv.GetImageFromFile(
+				fileNamePath,
+				ProcessorInfo.FindByType(ProcessorType.Harmony),
+				ref prog,
+				ref itemMap,
+				ref fileName);
+			imageResourceWriter.AddResource("IMAGE_Harmony", "NRS_TKL");
+			imageResourceWriter.AddResource("NRS_TKL_SOURCE_FILE", fileName);
+			imageResourceWriter.AddResource("NRS_TKL", prog);
+			imageResourceWriter.AddResource("NRS_TKL_MAP", itemMap);
+			imageResourceWriter.AddResource("NRS_TKL_VERSION", dspProgInfo.Version.ToString());
+
+			dspProgInfo = drv.GetImageFromFile(
+				fileNamePath,
+				ProcessorInfo.FindByType(ProcessorType.Neptune),
+				ref prog,
+				ref itemMap,
+				ref fileName);
+			imageResourceWriter.AddResource("IMAGE_Neptune", "NRS_NEP");
+			imageResourceWriter.AddResource("NRS_NEP_SOURCE_FILE", fileName);
+			imageResourceWriter.AddResource("NRS_NEP", prog);
+			imageResourceWriter.AddResource("NRS_NEP_MAP", itemMap);
+			imageResourceWriter.AddResource("NRS_NEP_VERSION", dspProgInfo.Version.ToString());
+
+			imageResourceWriter.Close();
+		}
+
+		protected override ResourceManager GetDriverResourceManager(ProcessorInfo processorInfo)
+		{
+			return new ResourceManager(
+				"MelneTia.Components.AuditoryHardware.Nrs.NrsDspResources",
+				Assembly.GetAssembly(typeof(NrsDsp)));
+		}
+
+		#endregion
+
+		#region Dsp Read/Write/Extract/Validate Stuff
+
+		protected override void RefreshDsp(
+			StrategyParams parameters,
+			GenericStructureDriver.DspParameters dspParameters,
+			WriteMode writeMode)
+		{
+			this.AllDirty = (writeMode == WriteMode.Full);
+			this.RefreshDsp(writeMode);
+		}
+
+		protected override void BeforeRefreshDsp(
+			ref GenericStructureDriver.WriteMode writeMode)
+		{
+			if (this.IsSpiLoggingEnabled)
+			{
+				StreamWriter classicLogFileStream =
+					new StreamWriter(this.SpiLogFileName);
+				classicLogFileStream.Close();
+				writeMode = GenericStructureDriver.WriteMode.Full;
+			}
+		}
+
+		protected override void AfterRefreshDsp(
+			StrategyParams parameters)
+		{
+			this.IsSpiLoggingEnabled = false;
+			this.DetermineFilterCorners();
+			this.DetermineSteeringLimits();
+			if (this.IsPhantomChannelEnabled)
+			{
+				this.DeterminePhantomFilterCorners();
+			}
+			if (this.RefreshDSPcompleted != null)
+			{
+				this.RefreshDSPcompleted(this, new EventArgs());
+			}
+		}
+
+		#region Filter Corners
+
+		public int[] FilterCorners { get; private set; }
+		public int[] FilterCenters { get; private set; }
+		public int[] FilterBandwidths { get; private set; }
+		private void DetermineFilterCorners()
+		{
+			int nChans = this.dspParameters.TunerAssistant.nChans;
+			this.FilterCorners = new int[nChans + 1];
+			this.FilterCenters = new int[nChans];
+			this.FilterBandwidths = new int[nChans];
+			double start, bw, left;
+			double lastCorner = -1;
+			for (int er = 0; er < nChans; ++er)
+			{
+				start = this.dspParameters.TunerAssistant.BinStart(er);
+				bw = this.dspParameters.TunerAssistant.nBinLim(er);
+				left = (start - 0.5) * FFTBIN_BW;
+				lastCorner = (start + bw + 0.5) * FFTBIN_BW;
+				this.FilterCorners[er] = (int)Math.Round(left);
+				this.FilterCenters[er] = (int)Math.Round(Math.Sqrt(left * lastCorner));
+				this.FilterBandwidths[er] = (int)Math.Round((bw + 1) * FFTBIN_BW);
+			}
+			this.FilterCorners[nChans] = (int)Math.Round(lastCorner);
+		}
+
+		public int[] PhantomFilterCorners { get; private set; }
+		public int[] PhantomFilterCenters { get; private set; }
+		public int[] PhantomFilterBandwidths { get; private set; }
+		private void DeterminePhantomFilterCorners()
+		{
+			this.PhantomFilterCorners = new int[2];
+			this.PhantomFilterCenters = new int[1];
+			this.PhantomFilterBandwidths = new int[1];
+			double ind, bw, left, right;
+			ind = this.dspParameters.ExtChannels[0].BinInd / 2;
+			bw = this.dspParameters.ExtChannels[0].BinsLim;
+			left = (ind - 0.5) * FFTBIN_BW;
+			right = (ind + bw + 0.5) * FFTBIN_BW;
+			this.PhantomFilterCorners[0] = (int)Math.Round(left);
+			this.PhantomFilterCorners[1] = (int)Math.Round(right);
+			this.PhantomFilterCenters[0] = (int)Math.Round(Math.Sqrt(left * right));
+			this.PhantomFilterBandwidths[0] = (int)Math.Round((bw + 1) * FFTBIN_BW);
+		}
+		#endregion
+
+		#region Steering Limits
+
+		public Tuple<int, int> SteeringLimits { get; private set; }
+		private void DetermineSteeringLimits()
+		{
+			int minSteer;
+			int maxSteer;
+
+			//The low end steering limit is
+			int firstEl = this.dspParameters.TunerAssistant.BinToLocMap(0);
+			int firstElCrossover = -1;
+			for (int k = 1; k < 129; ++k)
+			{
+				if (this.dspParameters.TunerAssistant.BinToLocMap(k) > firstEl)
+				{
+					firstElCrossover = k;
+					break;
+				}
+			}
+			minSteer = (int)Math.Round((firstElCrossover - 0.5) * FFTBIN_BW);
+
+			//The high end steering limit is
+			int lastEl = this.dspParameters.TunerAssistant.BinToLocMap(127);
+			int lastElCrossover = -1;
+			for (int k = 126; k >= 0; --k)
+			{
+				if (this.dspParameters.TunerAssistant.BinToLocMap(k) < lastEl)
+				{
+					lastElCrossover = k;
+					break;
+				}
+			}
+			maxSteer = (int)Math.Round((lastElCrossover + 0.5) * FFTBIN_BW);
+
+			this.SteeringLimits = new Tuple<int, int>(minSteer, maxSteer);
+		}
+		#endregion
+
+		private void VerifyStimOffOnlyParameters(
+			StrategyParams parameters,
+			NRDspParameters dspParameters)
+		{
+			if (base.IsDspStimulating)
+			{
+				if (dspParameters.IcsConfigData.DacDischarge !=
+					(short)((CIIStrategyIcsConfig)(parameters.IcsConfig)).DACdischarge)
+				{
+					throw new DriverException(
+						"DAC Discharge Resistor value cannot be changed when stimulation is on.");
+				}
+				if (dspParameters.IcsConfigData.ShortZero !=
+					((CIIStrategyIcsConfig)(parameters.IcsConfig)).ShortZero)
+				{
+					throw new DriverException(
+						"Shorting zeros cannot be changed when stimulation is on.");
+				}
+			}
+		}
+
+		protected override void RefreshDsp(WriteMode writeMode)
+		{
+			this.BeforeRefreshDsp(ref writeMode);
+			StrategyDriver.StimulationManager stimulationManager = new StrategyDriver.StimulationManager(this);
+
+			this.VerifyProcessorFeatureSupport(this.DriverParameters);
+			this.VerifyStimOffOnlyParameters(this.DriverParameters, this.dspParameters);
+			this.dspParameters.Update(this, this.DriverParameters, this.ConnectedProcessorType);
+
+			if (this.dspParameters.WriteRequiresStopStim(writeMode))
+			{
+				stimulationManager.PauseStimulation();
+			}
+
+			try
+			{
+				this.dspParameters.Write(writeMode, this.ConnectedProcessorType);
+			}
+			finally
+			{
+				stimulationManager.RestoreStimulation(new TimeSpan(0, 0, 0, 0, 1300));
+			}
+
+			this.AfterRefreshDsp(this.DriverParameters);
+		}
+
+
+		// This implementation assumes the following two conditions:
+		// 1) NO read mode implies restore to defaults
+		// 2) Restore to defaults means don't read anything from the Dsps
+		// If either of those conditions changes this implementation will
+		// need to be revised
+		// Now, only stim related parameters are extracted. EasCategory is not.
+		protected override void RefreshFromDsp()
+		{
+			NRStrategyParams parameters = (NRStrategyParams)this.GetDefaultParams();
+			dspParameters.Read(this.ConnectedProcessorType);
+			dspParameters.Extract(parameters, null, this.ConnectedProcessorType);
+			this.DriverParameters = parameters;
+		}
+
+		protected override void ValidateDspParameters()
+		{
+		}
+
+		#endregion
+	}
 }
