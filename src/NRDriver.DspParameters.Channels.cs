@@ -654,9 +654,9 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 			/// <param name="processorType"></param>
 			private void UpdateLevels(NRStrategyParams nrparameters, StrategyParams parameters, ProcessorType processorType)
 			{
-				NRDriver tunerLink = (Nrs.NRDriver)Driver;
+				NRDriver driver = (Nrs.NRDriver)Driver;
 
-				short dacMaxLevel = tunerLink.OptimizeGlobalStimRange ? nrparameters.GetCalculatedDacMaxLevel() : (short)2048;
+				short dacMaxLevel = driver.OptimizeGlobalStimRange ? nrparameters.GetCalculatedDacMaxLevel() : (short)2048;
 
 				for (int chan = 0; chan < 16; chan++)
 				{
@@ -665,9 +665,9 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 					double gain = sc.Gain;
 					double noiseModeGainDB = 0;
 
-					if (tunerLink.ApplyNoiseModeGain == true)
+					if (driver.ApplyNoiseModeGain == true)
 					{
-						noiseModeGainDB = tunerLink.NoiseModeGainDb(chan);
+						noiseModeGainDB = driver.NoiseModeGainDb(chan);
 						gain += Math.Round(noiseModeGainDB * 10);
 					}
 

@@ -156,7 +156,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     MapRecords[i].weightIndex = WeightIndexToUse;
                 }
 
-                var peaVBel = new DspDriverBase.PTABLE();
+                var pulseTableBuilder = new DspDriverBase.PTABLE();
 
                 var paired = ((HiResStimulation)nrParameters.Stimulation).Paired;
                 int curFrameOffsetToUse = NChannels;
@@ -173,7 +173,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 }
 
                 // Create the pulse table accounting for pairing and virtual channels
-                BuildPulseTable(peaVBel, TunerAssistant, paired, numberOfOutputChannels, nrParameters);
+                BuildPulseTable(pulseTableBuilder, TunerAssistant, paired, numberOfOutputChannels, nrParameters);
 
                 // Create mappings for each stim site
                 for (short channel = 0; channel < numberOfOutputChannels; channel++)
@@ -240,7 +240,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
                 UpdateOutputParamsStructure(nrParameters, (CIIStrategyIcsConfig)parameters.IcsConfig, stimulation.Paired, processorType);
 
-                UpdateIcsConfigDataStructure((CIIStrategyIcsConfig)parameters.IcsConfig, peaVBel);
+                UpdateIcsConfigDataStructure((CIIStrategyIcsConfig)parameters.IcsConfig, pulseTableBuilder);
                 if (IcsConfigData.DirtyFieldCount > 0)
                 {
                     var pulseTable = new short[IcsConfigData.PulseTableLength * 2];
@@ -505,22 +505,22 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
             private static void ExtractNeptuneAlarmFeatures(short relockBuzzerWord, short battBuzzerWord, short sensDefaultWord, StrategyParams parameters)
             {
-                var produc = (NeptuneProcessorFeatures)parameters.ProcessorFeaturesSet.Get(ProcessorType.Neptune);
+                var neptuneFeatures = (NeptuneProcessorFeatures)parameters.ProcessorFeaturesSet.Get(ProcessorType.Neptune);
 
                 var ulVal = (relockBuzzerWord & 1) | ((battBuzzerWord & 1) << 1);
                 switch (ulVal)
                 {
                     case 0:
-                        produc.UnlockedAlarm = ProcessorAlarmFeature.Disabled;
+                        neptuneFeatures.UnlockedAlarm = ProcessorAlarmFeature.Disabled;
                         break;
                     case 1:
-                        produc.UnlockedAlarm = ProcessorAlarmFeature.Led1Only;
+                        neptuneFeatures.UnlockedAlarm = ProcessorAlarmFeature.Led1Only;
                         break;
                     case 2:
-                        produc.UnlockedAlarm = ProcessorAlarmFeature.BuzzerOnly;
+                        neptuneFeatures.UnlockedAlarm = ProcessorAlarmFeature.BuzzerOnly;
                         break;
                     case 3:
-                        produc.UnlockedAlarm = ProcessorAlarmFeature.LedAndBuzzer;
+                        neptuneFeatures.UnlockedAlarm = ProcessorAlarmFeature.LedAndBuzzer;
                         break;
                 }
 
@@ -528,16 +528,16 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 switch (ulVal)
                 {
                     case 0:
-                        produc.UnassociatedImplantAlarm = ProcessorAlarmFeature.Disabled;
+                        neptuneFeatures.UnassociatedImplantAlarm = ProcessorAlarmFeature.Disabled;
                         break;
                     case 1:
-                        produc.UnassociatedImplantAlarm = ProcessorAlarmFeature.Led1Only;
+                        neptuneFeatures.UnassociatedImplantAlarm = ProcessorAlarmFeature.Led1Only;
                         break;
                     case 2:
-                        produc.UnassociatedImplantAlarm = ProcessorAlarmFeature.BuzzerOnly;
+                        neptuneFeatures.UnassociatedImplantAlarm = ProcessorAlarmFeature.BuzzerOnly;
                         break;
                     case 3:
-                        produc.UnassociatedImplantAlarm = ProcessorAlarmFeature.LedAndBuzzer;
+                        neptuneFeatures.UnassociatedImplantAlarm = ProcessorAlarmFeature.LedAndBuzzer;
                         break;
                 }
 
@@ -545,16 +545,16 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 switch (ulVal)
                 {
                     case 0:
-                        produc.LowBatteryAlarm = ProcessorAlarmFeature.Disabled;
+                        neptuneFeatures.LowBatteryAlarm = ProcessorAlarmFeature.Disabled;
                         break;
                     case 1:
-                        produc.LowBatteryAlarm = ProcessorAlarmFeature.Led1Only;
+                        neptuneFeatures.LowBatteryAlarm = ProcessorAlarmFeature.Led1Only;
                         break;
                     case 2:
-                        produc.LowBatteryAlarm = ProcessorAlarmFeature.BuzzerOnly;
+                        neptuneFeatures.LowBatteryAlarm = ProcessorAlarmFeature.BuzzerOnly;
                         break;
                     case 3:
-                        produc.LowBatteryAlarm = ProcessorAlarmFeature.LedAndBuzzer;
+                        neptuneFeatures.LowBatteryAlarm = ProcessorAlarmFeature.LedAndBuzzer;
                         break;
                 }
 
@@ -562,16 +562,16 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 switch (ulVal)
                 {
                     case 0:
-                        produc.SleepModeAlarm = ProcessorAlarmFeature.Disabled;
+                        neptuneFeatures.SleepModeAlarm = ProcessorAlarmFeature.Disabled;
                         break;
                     case 1:
-                        produc.SleepModeAlarm = ProcessorAlarmFeature.Led1Only;
+                        neptuneFeatures.SleepModeAlarm = ProcessorAlarmFeature.Led1Only;
                         break;
                     case 2:
-                        produc.SleepModeAlarm = ProcessorAlarmFeature.BuzzerOnly;
+                        neptuneFeatures.SleepModeAlarm = ProcessorAlarmFeature.BuzzerOnly;
                         break;
                     case 3:
-                        produc.SleepModeAlarm = ProcessorAlarmFeature.LedAndBuzzer;
+                        neptuneFeatures.SleepModeAlarm = ProcessorAlarmFeature.LedAndBuzzer;
                         break;
                 }
 
@@ -579,30 +579,30 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 switch (ulVal)
                 {
                     case 0:
-                        produc.SystemErrorAlarm = ProcessorAlarmFeature.Disabled;
+                        neptuneFeatures.SystemErrorAlarm = ProcessorAlarmFeature.Disabled;
                         break;
                     case 1:
-                        produc.SystemErrorAlarm = ProcessorAlarmFeature.Led1Only;
+                        neptuneFeatures.SystemErrorAlarm = ProcessorAlarmFeature.Led1Only;
                         break;
                     case 2:
-                        produc.SystemErrorAlarm = ProcessorAlarmFeature.BuzzerOnly;
+                        neptuneFeatures.SystemErrorAlarm = ProcessorAlarmFeature.BuzzerOnly;
                         break;
                     case 3:
-                        produc.SystemErrorAlarm = ProcessorAlarmFeature.LedAndBuzzer;
+                        neptuneFeatures.SystemErrorAlarm = ProcessorAlarmFeature.LedAndBuzzer;
                         break;
                 }
 
                 if ((battBuzzerWord & 32) != 0)
                 {
-                    produc.AgcInCompressionLed = ProcessorFeature.Enabled;
+                    neptuneFeatures.AgcInCompressionLed = ProcessorFeature.Enabled;
                 }
                 else
                 {
-                    produc.AgcInCompressionLed = ProcessorFeature.Disabled;
+                    neptuneFeatures.AgcInCompressionLed = ProcessorFeature.Disabled;
                 }
 
-                produc.LockSensitivity = GetLockSensitivityValue(sensDefaultWord);
-                parameters.ProcessorFeaturesSet.Set(produc);
+                neptuneFeatures.LockSensitivity = GetLockSensitivityValue(sensDefaultWord);
+                parameters.ProcessorFeaturesSet.Set(neptuneFeatures);
             }
         }
     }
