@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 
-using Microsoft.Win32.SafeHandles;
-
 using MelneTia.Cochlear;
 using MelneTia.Components;
 using MelneTia.Components.AuditoryHardware;
@@ -456,7 +454,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 			/// <param name="parameters"></param>
 			private void UpdateAgcChannels(NRStrategyParams parameters)
 			{
-				for (int chanIndex = 0; chanIndex < 4; chanIndex++)
+				for (int chanIndex = 0; chanIndex < MaxAgcChans; chanIndex++)
 				{
 					AgcChannels[chanIndex].RelFast = parameters.agcParams.channels[chanIndex].RelFast;
 					AgcChannels[chanIndex].AtkFast = parameters.agcParams.channels[chanIndex].AtkFast;
@@ -474,7 +472,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 			/// <param name="agcParams">The agc params.</param>
 			private void ExtractFromAgcChannelsStructure(NRStrategyParams.FDAGCParams agcParams)
 			{
-				for (int chanIndex = 0; chanIndex < 4; chanIndex++)
+				for (int chanIndex = 0; chanIndex < MaxAgcChans; chanIndex++)
 				{
 					agcParams.channels[chanIndex].AtkFast = AgcChannels[chanIndex].AtkFast;
 					agcParams.channels[chanIndex].AtkSlow = AgcChannels[chanIndex].AtkSlow;
@@ -627,11 +625,11 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 			/// <param name="nopWords1">The nop words1.</param>
 			private void CalculateNopsGapBits(int updateInterval, ref int GapBits, ref int GapBits1, ref int nopWords, ref int nopWords1)
 			{
-				double tmp = (4.0 * (double)updateInterval - 42.0) / 3.0;
+				double tmp = (4.0 * updateInterval - 42.0) / 3.0;
 
 				GapBits = 4 * ((4 * updateInterval - 42) % 3);
 
-				double tmp2 = ((7.0 * (double)updateInterval - 96.0) / 6.0);
+				double tmp2 = ((7.0 * updateInterval - 96.0) / 6.0);
 
 				GapBits1 = 2 * ((7 * updateInterval - 96) % 6);
 
@@ -658,7 +656,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
 				short dacMaxLevel = driver.OptimizeGlobalStimRange ? nrparameters.GetCalculatedDacMaxLevel() : (short)2048;
 
-				for (int chan = 0; chan < 16; chan++)
+				for (int chan = 0; chan < NElectrodes; chan++)
 				{
 					StrategyChannel sc = parameters.Channels[chan];
 
@@ -692,7 +690,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 			/// <param name="parameters">The parameters.</param>
 			private void ExtractFromLevelsStructures(StrategyParams parameters)
 			{
-				for (int i = 0; i < 16; i++)
+				for (int i = 0; i < NElectrodes; i++)
 				{
 					StrategyChannel sc = parameters.Channels[i];
 

@@ -538,8 +538,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 }
 
                 //Set DAC range to lower value where possible, increasing power supply efficiency
-                var toLowBankRange = maxCurrent <= 1024 ? (short)7 : (short)15;
-                DacRangeParams.DacRange = toLowBankRange;
+                DacRangeParams.DacRange = maxCurrent <= 1024 ? S2_GLOBAL_STIM_RANGE_1024 : S2_GLOBAL_STIM_RANGE_2048;
             }
 
             private double getMaxChannelCurrent(CssLevelsStructure levels, StrategyParams parameters)
@@ -565,11 +564,11 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
                 double cw_offset =
                     (parameters.Common.CWvolRange / (double)100) *
-                    (double)511;  // 100 is used signifying PERCENT.
-                double loudness_growth = cw_offset + (double)512;
-                double loc_cl = thr + (((mcl - thr) * loudness_growth) / (double)512);
+                    511;  // 100 is used signifying PERCENT.
+                double loudness_growth = cw_offset + 512;
+                double loc_cl = thr + (((mcl - thr) * loudness_growth) / 512);
                 double loc_max_cl = (((loc_cl - thr) / idr) *
-                    (idr + gain + (double)12)) + thr;
+                    (idr + gain + 12)) + thr;
                 return loc_max_cl;
             }
 
@@ -579,7 +578,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
             NRStrategyParams nrparameters)
             {
                 double deviceRangeCorrection = nrparameters.nrfp.LowPowerEnabled ? 3.0 / 4.0 : 1;
-                return (double)deviceRangeCorrection * mChannelCurrent;
+                return deviceRangeCorrection * mChannelCurrent;
             }
 
             private void UpdatePantera(StrategyParams parameters, ProcessorType processorType)

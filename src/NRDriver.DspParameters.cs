@@ -34,8 +34,8 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 BinToLoc = new CssBinToLocStructure(Driver);
                 ChanToStartMap = new CssChanToStartMapStructure(Driver);
                 IcsConfigData = new IcsConfigDataStructure(Driver);
-                Levels = new List<CssLevelsStructure>(16);
-                for (var i = 0; i < 16; i++)
+                Levels = new List<CssLevelsStructure>(NElectrodes);
+                for (var i = 0; i < NElectrodes; i++)
                     Levels.Add(new CssLevelsStructure(Driver, i));
                 OutputParams = new CssOutputParamsStructure(Driver);
 
@@ -43,8 +43,8 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 NRGainTable = new NRGainTableStructure(Driver);
                 MaskParams = new NRMaskParamsStructure(Driver);
                 FDAgcParams = new NRFDAgcParamsStructure(Driver);
-                AgcChannels = new List<NRAgcChannelStructure>(4);
-                for (var i = 0; i < 4; i++)
+                AgcChannels = new List<NRAgcChannelStructure>(MaxAgcChans);
+                for (var i = 0; i < MaxAgcChans; i++)
                     AgcChannels.Add(new NRAgcChannelStructure(Driver, i));
                 ExtChannels = new List<NRExtChannelStructure>(2);
                 for (var i = 0; i < 2; i++)
@@ -104,7 +104,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
             {
                 Common.Read();
                 FrontEndParams.Read();
-                for (var i = 0; i < 16; i++)
+                for (var i = 0; i < NElectrodes; i++)
                     Levels[i].Read();
                 RecreateExtChannelsForUploadIfNecessary();
                 ExtChannels[0].Read();
@@ -112,11 +112,11 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 NRParams.Read();
                 NRGainTable.Read();
                 FDAgcParams.Read();
-                for (var i = 0; i < 4; i++)
+                for (var i = 0; i < MaxAgcChans; i++)
                     AgcChannels[i].Read();
                 TuningInfo.Read();
                 OutputParams.Read();
-                IcsConfigData.ReadFields((short)512, 12);
+                IcsConfigData.ReadFields((short)IcsConfigDataField.PulseTableLength, 12);
                 MaskParams.Read();
             }
 
@@ -164,7 +164,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 int curFrameOffset = 0;
 
                 // Add phantom channel if enabled
-                if (nrParameters.Channel(16).Enabled)
+                if (nrParameters.Channel(PhantomChannelIndex).Enabled)
                 {
                     int framePosition = curFrameOffsetToUse + curFrameOffset;
                     MapRecords[framePosition].ChanOutIndex = (short)TunerAssistant.nChans;
@@ -466,8 +466,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 strategyCommon.CWvolRange = GetVolumeRangeValue(Common.CWVolRange);
                 strategyCommon.CCWvolRange = GetVolumeRangeValue(Common.CCWVolRange);
                 strategyCommon.SensDefault = Common.SensDefault;
-                var micMuxWord = Common.MicMuxSel;
-                StrategyDriver.ExtractFromMicMuxWord(micMuxWord, processorType, strategyCommon, Driver.SupportsStructuresAfterSoundWave22());
+                StrategyDriver.ExtractFromMicMuxWord(Common.MicMuxSel, processorType, strategyCommon, Driver.SupportsStructuresAfterSoundWave22());
                 strategyCommon.StimRFlevel = Common.StimRF;
                 strategyCommon.RelockBuzzer = (ProcessorFeature)Common.RelockBuzzer;
                 strategyCommon.BattBuzzer = (ProcessorFeature)Common.BattBuzzer;

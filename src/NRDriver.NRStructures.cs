@@ -2,8 +2,6 @@
 
 using System;
 using System.Collections.Generic;
-using System.Reflection.Emit;
-using System.Resources;
 
 using MelneTia.Components.AuditoryHardware;
 using MelneTia.Components.Core;
@@ -74,7 +72,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 			
 			private void VerifyEnhCompIndex(int index)
 			{	if ((index < 0) || (index >= NREnhCompArraySize))
-					throw new ArgumentOutOfRangeException("index", (object) index, "Invalid EnhComp index.");
+					throw new ArgumentOutOfRangeException("index", index, "Invalid EnhComp index.");
 			}
 				
 			public void SetEnhComp(int index, short value)
@@ -89,7 +87,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 			
 			private void VerifyEnhFiltIndex(int index)
 			{	if ((index < 0) || (index >= (2 * NREnhFiltHalfArraySize + 1)))
-					throw new ArgumentOutOfRangeException("index", (object) index, "Invalid EnhFilt index.");
+					throw new ArgumentOutOfRangeException("index", index, "Invalid EnhFilt index.");
 			}
 				
 			public void SetEnhFilt(int index, short value)
@@ -143,7 +141,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
 			private void VerifyFreqCutoffHzIndex(int index)
 			{	if ((index < 0) || (index >= NRUsed3FreqCutoffHzArraySize))
-					throw new ArgumentOutOfRangeException("index", (object) index, "Invalid FreqCutoffHz index.");
+					throw new ArgumentOutOfRangeException("index", index, "Invalid FreqCutoffHz index.");
 			}
 				
 			public void SetFreqCutoffHz(int index, short value)

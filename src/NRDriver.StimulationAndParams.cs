@@ -831,7 +831,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 }
 
                 DspStructureManifestRecord manifestRecord =
-                    manifest.FindStructureManifestById(47);
+                    manifest.FindStructureManifestById((int)NRStructureType.NrExtChannel);
                 if (manifestRecord == null)
                 {
                     return NrExtChannelStructureVersion.Unknown;

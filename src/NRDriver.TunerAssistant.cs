@@ -20,7 +20,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
             { return (int)mweightsInd[Index]; }
 
             public Int64 weightsArray(int Index)
-            { return (Int64)mweightsArray[Index]; }
+            { return mweightsArray[Index]; }
 
             public int BinStart(int Index)
             { return (int)moFFB.ChanStart(Index); }
@@ -161,13 +161,12 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 moFFB.ExtendLow(FLowBase);
                 if (sTuningInfo.bExtendHigh)
                 {
-                    moFFB.ExtendHighToBW(nChans, 8000);
+                    moFFB.ExtendHighToBW(nChans, BANDWIDTH);
                 }
                 ExtendToHiResFilters();
                 ComputeOutChans(parameters.nrfp.LowPowerEnabled);
 
-                string debugString = null;
-                if (Validate(debugString) == false)
+                if (Validate(null) == false)
                 {
                     throw new ApplicationException("TMP HACK");
                 }
@@ -284,7 +283,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
                 for (Int64 k = (nChans - 1); k >= 0; k--)
                 {
-                    if (mChanToTargetFC[k] > 8000)
+                    if (mChanToTargetFC[k] > BANDWIDTH)
                     {
                         nChans--;
                     }
@@ -525,7 +524,6 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
                 double k = 0;
                 int chanO = 0;
-                int h = 0;
 
                 #endregion
 
@@ -543,7 +541,6 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 }
                 else
                 {
-                    h = (int)(Math.Floor(k));
                     for (chanO = 0; chanO <= (nChans - 1); chanO++)
                     {
                         if ((k >= (moFFB.ChanStart(chanO) - 0.5)) && (k <= (moFFB.ChanEnd(chanO) + 0.5)))
@@ -706,7 +703,6 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                 }
                 else
                 {
-                    Math.Floor(k);
                     for (chanO = 0; chanO <= (nChans - 1); chanO++)
                     {
                         if ((k >= (moFFB.ChanStart(chanO) - 0.5)) && (k <= (moFFB.ChanEnd(chanO) + 0.5)))
@@ -774,9 +770,6 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     binLoc = (mdBinToLoc[bin1 + 1] * (bin2 - k) + mdBinToLoc[bin2 + 1] * (k - bin1)) / 512D;
                 }
 
-                long CLo = (long)mChanToElLow[chanO];
-                long CHi = (long)mChanToElHigh[chanO];
-
                 binLoc = (binLoc + mOutChans[chanO].mWeightAdd / 512.0D) * mOutChans[chanO].mWeightMult / 12;
                 return binLoc;
             }
@@ -809,7 +802,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                     if (!lowPowerEnabled)
                     {
                         WeightMult = oHigh - ok;
-                        WeightAdd = (ok / WeightMult) - (double)i; // This is the "actual" range (complement)
+                        WeightAdd = (ok / WeightMult) - i; // This is the "actual" range (complement)
                     }
                     else
                     {
@@ -820,7 +813,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                         ok = sX1;
                         oHigh = sX2;
                         WeightMult = oHigh - ok;
-                        WeightAdd = (ok / WeightMult) - (double)i;
+                        WeightAdd = (ok / WeightMult) - i;
                     }
 
                     mOutChans[i] = new OUTCHAN();
@@ -883,13 +876,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
             public object Clone()
             {
-                #region Local Variables
-
-                ALLPARAMS c = (ALLPARAMS)MemberwiseClone();
-
-                #endregion
-
-                return c;
+                return MemberwiseClone();
 
             }
 

@@ -3,12 +3,9 @@ using System.IO;
 using System.Reflection;
 using System.Resources;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 
 using MelneTia.Components.Core;
 using MelneTia.Components.AuditoryHardware;
-
-using INTERNAL_TYPE = System.Int16;
 
 namespace MelneTia.Components.AuditoryHardware.Nrs
 {
@@ -232,7 +229,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 				try
 				{
 					Int16 lowID, highID;
-					base.UnpackIcsID((int)value, out highID, out lowID);
+					base.UnpackIcsID(value, out highID, out lowID);
 					if (this.IsDriverOnline)
 					{
 						Int16[] dat = new Int16[] { highID, lowID };
@@ -265,7 +262,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
 		protected override void ForceRelock()
 		{
-			dspParameters.IcsConfigData.WriteField(true, (short)514);
+			dspParameters.IcsConfigData.WriteField(true, (short)IcsConfigDataField.UpdateInterval);
 		}
 
 		public override bool IsSetToMonitorLock()
@@ -400,12 +397,12 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 						if (peaks[lo] >= 0)
 							peaks[lo] = (short)((peaks[lo] + data[i]) / 2);
 						else
-							peaks[lo] = (short)data[i];
+							peaks[lo] = data[i];
 
 						if (peaks[hi] >= 0)
 							peaks[hi] = (short)((peaks[hi] + data[i]) / 2);
 						else
-							peaks[hi] = (short)data[i];
+							peaks[hi] = data[i];
 					}
 
 					// For all the electrodes not assigned above, initialize them to 0
@@ -473,7 +470,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 					throw new DriverException("Failed Getting Tank Voltage");
 				}
 
-				return (double)(res / 255.0 * (20.5 - 3) + 3);
+				return res / 255.0 * (20.5 - 3) + 3;
 			}
 			catch (Exception ex)
 			{

@@ -41,7 +41,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
             this.Channel(17).Enabled = false;
 
             this.Channel(PhantomChannelIndex).Enabled = false;
-            this.Channel(16).PulseWidth = 4;
+            this.Channel(PhantomChannelIndex).PulseWidth = 4;
             this.Channel(17).PulseWidth = 4;
 
             extendedChannels = new ExtendedChannel[2];
@@ -162,8 +162,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
             public object Clone()
             {
-                var ext = (ExtendedChannel)MemberwiseClone();
-                return ext;
+                return MemberwiseClone();
             }
         }
 
