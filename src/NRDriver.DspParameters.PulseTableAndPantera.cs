@@ -723,8 +723,9 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
                         SpanChans.Read();
                     }
                 }
-                catch (AuditoryHardwareException)
+                catch (AuditoryHardwareException ex)
                 {
+                    throw new DriverException("Failed reading Pantera structures", ex);
                 }
             }
             

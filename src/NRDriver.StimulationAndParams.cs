@@ -395,7 +395,7 @@ namespace MelneTia.Components.AuditoryHardware.Nrs
 
                     iFStart = moFFB.StartArray( );
                     iFEnd = moFFB.EndArray( );
-                    db = ( iFStart[ iChan ] + iFEnd[ iChan ] ) / 2;   // Average bin
+                    db = ( iFStart[ iChan ] + iFEnd[ iChan ] ) / 2.0;   // Average bin
                     db = Math.Round( db );
                     i1 = ( int )Math.Floor( db );                     // Lower Integer near Average Freq
                     i2 = ( int )Math.Ceiling( db );                   // Higher Integer near Average Freq
