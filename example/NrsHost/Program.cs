@@ -42,7 +42,7 @@ namespace NrsHost
                 Print(driver, (NRStrategyParams)driver.ReadProgram(), processorType);
                 return 0;
             }
-            catch (FormatException ex)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 return Fail(ex.Message);
             }
